@@ -105,7 +105,7 @@ namespace SOLNOTEC.Devices
                 mqtt.onClosed = (reason) => { tcp.Disconnect(); };
 
                 mqtt.LinkTransport(
-                    (data) => tcp.Send(data),
+                    (data) => tcp.TxSend(data),
                     () =>
                     {
                         if (onConsole != null) onConsole(EufyText.Tuple_Literal_25);

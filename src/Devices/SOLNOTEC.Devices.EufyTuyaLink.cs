@@ -169,7 +169,7 @@ namespace SOLNOTEC.Devices
 			{
 				if (!isReady || _tcp == null) return false;
 				var epoch = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-				if (_codec.version == TuyaCodec.cV34)
+				if (_codec.version == TuyaCodec.cV35)
 				{
 					frame = _codec.encode(13, ++_seq, new JObject {
 						{ "protocol", 5 },
@@ -216,7 +216,7 @@ namespace SOLNOTEC.Devices
 					_lastRx = DateTime.UtcNow;
 				}
 
-				if (_codec.version == TuyaCodec.cV34 && !v34startSession(link))
+				if (_codec.version == TuyaCodec.cV35 && !v34startSession(link))
 				{
 				  tuyaRetry(link);	// didn't get that done, try the other version of the protocol
 					return;
@@ -293,7 +293,7 @@ namespace SOLNOTEC.Devices
 			lock (_lock)
 			{
 				var epoch = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
-				if (_codec.version != TuyaCodec.cV34)
+				if (_codec.version != TuyaCodec.cV35)
 				  ping = _codec.encode(10, ++_seq, new JObject {
 					{ "devId", _id },
 					{ "gwId", _id },
@@ -337,7 +337,7 @@ namespace SOLNOTEC.Devices
 			byte[] beat;
 			// Heartbeats use sequence 0 and leave _seq unchanged.
 			lock (_lock) beat = _codec.encode(9, 0, new JObject {{ "devId", _id }, { "uid", _id }}.ToString(Newtonsoft.Json.Formatting.None));
-			link.Tx(beat);
+			link.TxSend(beat);
 		}
 
 		private void tuyaRetry(SOLNOTECTcp link)
@@ -345,7 +345,7 @@ namespace SOLNOTEC.Devices
 			var prev = _codec.version;
 			// Versions alternate on each failed attempt, so a device keeps being tried with 3.4,
 			// then 3.3, then 3.4, and so on.
-			var alt = prev == TuyaCodec.cV34 ? TuyaCodec.cV33 : TuyaCodec.cV34;
+			var alt = prev == TuyaCodec.cV35 ? TuyaCodec.cV33 : TuyaCodec.cV35;
 			onConsole?.Invoke("Tuya[" + _id + "]::no session with " + prev + ", will retry with " + alt);
 			lock (_lock)
 			{
