@@ -1,3 +1,5 @@
+using Newtonsoft.Json.Linq;
+
 namespace EufyWorld
 {
     // placeholder: filled by its issue
@@ -5,6 +7,8 @@ namespace EufyWorld
     {
         public Broker(World world) { }
         public string address { get { return string.Empty; } }
+        /// <summary>The MQTT details the cloud serves to the account (keys EufyMqttLink reads).</summary>
+        public JObject mqttInfo(WorldAccount account) { return null; }
         public void Start() { }
         public void Dispose() { }
     }
