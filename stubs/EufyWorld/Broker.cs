@@ -72,6 +72,7 @@ namespace EufyWorld
                 .WithoutDefaultEndpoint()
                 .WithEncryptedEndpoint()
                 .WithEncryptedEndpointBoundIPAddress(IPAddress.Loopback)
+                .WithEncryptedEndpointBoundIPV6Address(IPAddress.None)
                 .WithEncryptedEndpointPort(world.mqttPort)
                 .WithEncryptionCertificate(serverCertificate)
                 .WithClientCertificate(validateClient, false)
