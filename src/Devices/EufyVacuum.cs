@@ -156,7 +156,7 @@ namespace SOLNOTEC.Devices {
             // The suction level sits in field 1 of message 4 inside message 1 of clean_param.
             // Values beyond 2 are listed as unknown.
             if (mNovel) { param = EufyProto.decodeDp(docString("clean_param")); suction = param?.message(1).message(4); if (param != null && param.message(1).has(4)) { lines.Add("suction " + (new[] { "quiet", "normal", "loud" }.ElementAtOrDefault(suction.integer(1)) ?? "unknown")); } }
-            else { filter = docNumber("life"); mopTime = docNumber("mop_time"); if (filter.GetValueOrDefault() > 0) { lines.Add(string.Format("filter {0}% | mop {1} hours", mopTime.GetValueOrDefault(), filter / 60)); } }
+            else { filter = docNumber("life"); mopTime = docNumber("mop_time"); if (filter.GetValueOrDefault() > 0) { lines.Add(string.Format("filter {0}% | mop {1} hours", filter.GetValueOrDefault(), mopTime / 60)); } }
             lines.Add(string.Format("model {0}", model));
             details = lines;
         }
