@@ -114,7 +114,7 @@ namespace SOLNOTEC.Devices
                         // that reported the open.
                         ThreadPool.QueueUserWorkItem((state) =>
                         {
-                            if (client.Connect() && client.Login()) client.StartKeepAlive();
+                            if (mqtt.Connect() && mqtt.Login()) mqtt.StartKeepAlive();
                         });
                     });
 
@@ -223,9 +223,10 @@ namespace SOLNOTEC.Devices
         {
             if (onConsole != null) onConsole(EufyText.Tuple_Literal_47);
 
+            SOLNOTECMqtt mqtt = client;
             ThreadPool.QueueUserWorkItem((state) =>
             {
-                if (client.Connect()) client.Login();
+                if (mqtt != null && mqtt.Connect()) mqtt.Login();
             });
 
             lock (sync)
