@@ -183,9 +183,8 @@ namespace SOLNOTEC.Devices {
           foreach(EufyRobotInfo r in robotList().Where(x => x.ip.Length > 0)) {
             onConsole?.Invoke(af.ld(-2099750472) + displayName(r) + af.ld(-2099750524));
           }
-          // Succeeds only when the login was not refused and at least one robot is known, whether
-          // from the cloud or from saved data.
-          return (!wasRefused) && robotList().Count > 0;
+          // Succeeds unless the login was refused; the platform reports an empty robot list.
+          return !wasRefused;
         }
         catch(Exception ex) {
           onException?.Invoke(af.ld(-2099750619), ex);
