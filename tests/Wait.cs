@@ -1,15 +1,16 @@
 using System;
+using System.Diagnostics;
 using System.Threading;
 
+/// <summary>Polls a condition until it holds or the time runs out.</summary>
 public static class Wait
 {
-    /// <summary>Polls f until it holds or ms pass; reports whether it held.</summary>
-    public static bool until(Func<bool> f, int ms)
+    public static bool until(Func<bool> condition, int ms)
     {
-        DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!f())
+        Stopwatch clock = Stopwatch.StartNew();
+        while (!condition())
         {
-            if (DateTime.UtcNow > end)
+            if (clock.ElapsedMilliseconds > ms)
                 return false;
             Thread.Sleep(20);
         }
