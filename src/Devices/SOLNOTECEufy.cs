@@ -534,7 +534,7 @@ namespace SOLNOTEC.Devices {
     /// </summary>
     private void onTuyaReady(EufyRobotInfo robot, EufyVacuum vac, bool ready) {
       OnUIThread(() => {
-        vac.setReady(ready);
+        vac.setOnline(ready);
         onUpdate?.Invoke(vac);
       });
     }
