@@ -30,7 +30,7 @@ public class MqttTests : IDisposable
         Assert.True(eufy.Link(email, password, null));
         EufyVacuum vac = eufy.Devices[office];
         Assert.True(Wait.until(() => vac.isAvailable && vac.statusText.Length > 0, 15000));
-        Assert.NotEqual(SOLNOTECApplianceStatus.running, vac.status);
+        Assert.Equal(SOLNOTECApplianceStatus.idle, vac.status);
         vac.setStart();
         Assert.True(Wait.until(() => vac.status == SOLNOTECApplianceStatus.running, 10000));
     }
