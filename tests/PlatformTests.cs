@@ -84,6 +84,30 @@ public class PlatformTests : IDisposable
         Assert.False(p.isLinkPending);
     }
 
+    [Fact]
+    public void Start_offers_step_E_with_the_account_items()
+    {
+        var items = create().ConfigurationController.Args.Definition.Items;
+        Assert.Equal(new[] { Strings.UserName, Strings.Password, Strings.Devices, Strings.CloudAddress }, items.Select(i => i.Name));
+        Assert.Equal("E,E,E", string.Join(",", items.Take(3).Select(i => i.StepId)));
+        Assert.Equal(Strings.Password, items.Single(i => i.Secret).Name);
+    }
+
+    [Fact]
+    public void Dispose_closes_every_link_and_listener()
+    {
+        Platform p = create();
+        var all = values(email, password, world.cloudAddress);
+        all[Strings.Devices] = new DriverEntityValue("127.0.0.4");
+        p.ConfigurationController.ApplyConfigurationItems(Apply.Preclose, "E", all);
+        Assert.True(Wait.until(() => p.pairedDevices.All(x => ((CPLLCSDKPairedAppliance)x).appliance.isAvailable), 20000));
+        Assert.Equal(world.robots.Count(), world.connections);
+        p.Dispose();
+        foreach (int port in new[] { 6666, 6667, 7000 })
+            new UdpClient(port).Dispose();
+        Assert.True(Wait.until(() => world.connections == 0, 5000));
+    }
+
     // A refused login links no more; an account with no robots keeps trying; with no user name there is nothing to try.
     [Theory]
     [InlineData(email, "wrong", "Password,UserName", false)]

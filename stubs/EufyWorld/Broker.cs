@@ -182,6 +182,9 @@ namespace EufyWorld
             s.InjectApplicationMessage(new InjectedMqttApplicationMessage(reply) { SenderClientId = "robot-" + robot.id }, CancellationToken.None);
         }
 
+        /// <summary>The clients connected now.</summary>
+        public int connections { get { return server?.GetClientsAsync().Result.Count ?? 0; } }
+
         public void Dispose()
         {
             foreach (WorldRobot robot in world.robots.Where(r => r.cloud))

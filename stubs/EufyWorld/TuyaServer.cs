@@ -36,6 +36,9 @@ namespace EufyWorld
 
         public string address { get { return robot.ip + ":" + world.robotPort; } }
 
+        /// <summary>The clients linked to the robot now.</summary>
+        public int connections { get { lock (clients) return clients.Count; } }
+
         public void Start()
         {
             listener = new TcpListener(IPAddress.Parse(robot.ip), world.robotPort);

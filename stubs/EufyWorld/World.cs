@@ -55,6 +55,7 @@ namespace EufyWorld
 
         private readonly List<IDisposable> parts = new List<IDisposable>();
         private CloudServer cloudServer;
+        private Broker broker;
 
         public static World load(string file = null)
         {
@@ -77,11 +78,14 @@ namespace EufyWorld
         /// <summary>The base address of the cloud, to set as the driver's cloud address.</summary>
         public string cloudAddress { get { return cloudServer?.address ?? string.Empty; } }
 
+        /// <summary>The links open to the robots and the broker now.</summary>
+        public int connections { get { return parts.OfType<TuyaServer>().Sum(t => t.connections) + (broker?.connections ?? 0); } }
+
         public void Start()
         {
             foreach (WorldRobot robot in robots.Where(r => !r.cloud))
                 start(new TuyaServer(this, robot));
-            Broker broker = new Broker(this);
+            broker = new Broker(this);
             start(broker);
             cloudServer = new CloudServer(this, broker);
             start(cloudServer);
