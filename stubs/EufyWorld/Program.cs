@@ -10,6 +10,8 @@ namespace EufyWorld
         {
             World world = World.load(args.Length > 0 ? args[0] : null);
             world.onConsole = Console.WriteLine;
+            // a fixed port, so the cloud address typed into the host stays right after a restart
+            world.cloudPort = 18080;
             world.Start();
             Console.WriteLine("Eufy world: cloud address " + world.cloudAddress + ", broker 127.0.0.1:" + world.mqttPort);
             foreach (WorldRobot robot in world.robots)
