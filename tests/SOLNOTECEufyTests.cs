@@ -67,6 +67,17 @@ public class SOLNOTECEufyTests : IDisposable
         Assert.NotEqual(SOLNOTECApplianceStatus.offline, eufy.Devices[kitchen].status);
     }
 
+    [Fact]
+    public void A_discovery_port_taken_is_reported_and_Link_goes_on()
+    {
+        using UdpClient taken = new UdpClient(6666);
+        string failed = null;
+        eufy.onException = (where, e) => failed ??= where;
+        Assert.True(eufy.Link(email, password, null));
+        Assert.Contains("6666", failed);
+        Assert.True(available(kitchen));
+    }
+
     [Theory]
     [InlineData(email, "wrong")]
     [InlineData("nobody@example.com", password)]
