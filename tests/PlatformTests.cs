@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.SDK;
@@ -57,15 +56,6 @@ public class PlatformTests : IDisposable
     {
         return new Dictionary<string, DriverEntityValue> { [Strings.UserName] = new DriverEntityValue(user),
             [Strings.Password] = new DriverEntityValue(pass), [Strings.CloudAddress] = new DriverEntityValue(cloud) };
-    }
-
-    static string closedAddress()
-    {
-        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return "http://127.0.0.1:" + port;
     }
 
     IEnumerable<string> robotIds => world.robots.Select(r => r.id).OrderBy(x => x);
@@ -128,7 +118,7 @@ public class PlatformTests : IDisposable
     {
         create().ConfigurationController.ApplyConfigurationItems(Apply.Preclose, "E", values(email, password, world.cloudAddress));
         platforms[0].Dispose();
-        kept[Strings.CloudAddress] = closedAddress();
+        kept[Strings.CloudAddress] = SOLNOTECEufyTests.closedAddress();
         Platform p = create();
         Assert.Null(p.ConfigurationController.ApplyConfigurationItems(Apply.Start, "E",
             values(email, password, kept[Strings.CloudAddress])));

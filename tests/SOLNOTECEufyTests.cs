@@ -37,7 +37,8 @@ public class SOLNOTECEufyTests : IDisposable
         world.Dispose();
     }
 
-    static string closedAddress()
+    /// <summary>The address of a cloud that cannot be reached: a loopback port nothing listens on.</summary>
+    internal static string closedAddress()
     {
         TcpListener l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
