@@ -8,7 +8,7 @@ namespace SOLNOTEC.Devices
 {
 	/// <summary>
 	/// Tuya local-control client for a single Eufy device.
-	/// Performs the v3.3/v3.4 session handshake, then exchanges DP updates with the device over TCP
+	/// Performs the v3.3/v3.5 session handshake, then exchanges DP updates with the device over TCP
 	/// port 6668.
 	/// </summary>
 	public class EufyTuyaLink: IDisposable
@@ -38,7 +38,7 @@ namespace SOLNOTEC.Devices
 		public Action<JObject> onDps;
 
 		/// <summary>
-		/// Invoked with the working protocol version (e.g. "3.3", "3.4") once the session is established.
+		/// Invoked with the working protocol version (e.g. "3.3", "3.5") once the session is established.
 		/// </summary>
 		public Action<string> onVersion;
 
@@ -57,7 +57,7 @@ namespace SOLNOTEC.Devices
 		public string key { get { return _key; } }
 
 		/// <summary>
-		/// The protocol version currently in use ("3.3"/"3.4").
+		/// The protocol version currently in use ("3.3"/"3.5").
 		/// </summary>
 		public string version { get { return _codec.version; } }
 
@@ -80,7 +80,7 @@ namespace SOLNOTEC.Devices
 		/// </summary>
 		/// <param name="id">The device's Tuya DevID.</param>
 		/// <param name="localKey">The device's LocalKey.</param>
-		/// <param name="version">Initial protocol version ("3.3" or "3.4").</param>
+		/// <param name="version">Initial protocol version ("3.3" or "3.5").</param>
 		public EufyTuyaLink(string id, string localKey, string version)
 		{
 			_id = id;
@@ -200,7 +200,7 @@ namespace SOLNOTEC.Devices
 
 		/// <summary>
 		/// TCP connected: restart the frame buffer and an establish-timeout, and begin the session
-		/// (v3.4 key negotiation first; if the session fails, switch to the other version).
+		/// (v3.5 key negotiation first; if the session fails, switch to the other version).
 		/// </summary>
 		private void tuyaLinked(SOLNOTECTcp link)
 		{
@@ -263,7 +263,7 @@ namespace SOLNOTEC.Devices
 		}
 
 		/// <summary>
-		/// v3.4 key negotiation: SESS_KEY_NEG_START out, SESS_KEY_NEG_RESPONSE (4) in, verified and
+		/// v3.5 key negotiation: SESS_KEY_NEG_START out, SESS_KEY_NEG_RESPONSE (4) in, verified and
 		/// answered with FINISH (done).
 		/// </summary>
 		private bool v34startSession(SOLNOTECTcp link)
@@ -343,8 +343,8 @@ namespace SOLNOTEC.Devices
 		private void tuyaRetry(SOLNOTECTcp link)
 		{
 			var prev = _codec.version;
-			// Versions alternate on each failed attempt, so a device keeps being tried with 3.4,
-			// then 3.3, then 3.4, and so on.
+			// Versions alternate on each failed attempt, so a device keeps being tried with 3.5,
+			// then 3.3, then 3.5, and so on.
 			var alt = prev == TuyaCodec.cV35 ? TuyaCodec.cV33 : TuyaCodec.cV35;
 			onConsole?.Invoke("Tuya[" + _id + "]::no session with " + prev + ", will retry with " + alt);
 			lock (_lock)
@@ -401,7 +401,7 @@ namespace SOLNOTEC.Devices
 			// Any frame counts as activity for the 35 s silence check, not only heartbeat replies.
 			_lastRx = DateTime.UtcNow;
 
-			// v3.4 key negotiation reply
+			// v3.5 key negotiation reply
 			if (f.command == 4)
 			{
 				_resp34 = f;

@@ -1,5 +1,8 @@
 // Stand-in of the Eufy cloud's HTTP API: sign-in against the world's accounts, each account's
 // robots and the MQTT details of its broker, on 127.0.0.1 (the calls EufyCloud makes).
+// It also takes the world's own control, which is no call of the Eufy cloud:
+// POST /world/robots/<robot name or id> with a JSON object of status values sets them on that
+// robot, which reports them over its own links.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -88,6 +91,19 @@ namespace EufyWorld
                 lock (tokens)
                     tokens[token] = account;
                 reply(context, 200, new JObject { ["access_token"] = token, ["user_id"] = account.userId });
+                return;
+            }
+            if (request.HttpMethod == "POST" && path.StartsWith("/world/robots/"))
+            {
+                string key = Uri.UnescapeDataString(path.Substring("/world/robots/".Length));
+                WorldRobot robot = world.robots.FirstOrDefault(r => r.id == key || string.Equals(r.name, key, StringComparison.OrdinalIgnoreCase));
+                if (robot == null)
+                {
+                    reply(context, 404, new JObject { ["message"] = "no such robot" });
+                    return;
+                }
+                robot.set(JObject.Parse(new StreamReader(request.InputStream).ReadToEnd()));
+                reply(context, 200, new JObject());
                 return;
             }
             WorldAccount signedIn = null;
