@@ -95,8 +95,7 @@ namespace EufyWorld
             }
             if (request.HttpMethod == "POST" && path.StartsWith("/world/robots/"))
             {
-                string key = Uri.UnescapeDataString(path.Substring("/world/robots/".Length));
-                WorldRobot robot = world.robots.FirstOrDefault(r => r.id == key || string.Equals(r.name, key, StringComparison.OrdinalIgnoreCase));
+                WorldRobot robot = world.robot(Uri.UnescapeDataString(path.Substring("/world/robots/".Length)));
                 if (robot == null)
                 {
                     reply(context, 404, new JObject { ["message"] = "no such robot" });

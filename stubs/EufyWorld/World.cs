@@ -65,9 +65,10 @@ namespace EufyWorld
 
         public IEnumerable<WorldRobot> robots { get { return accounts.SelectMany(a => a.robots); } }
 
-        public WorldRobot robot(string id)
+        /// <summary>The robot of that id, or of that name in any case.</summary>
+        public WorldRobot robot(string idOrName)
         {
-            return robots.FirstOrDefault(r => r.id == id);
+            return robots.FirstOrDefault(r => r.id == idOrName || string.Equals(r.name, idOrName, StringComparison.OrdinalIgnoreCase));
         }
 
         public WorldAccount account(string email)
