@@ -21,7 +21,7 @@ public class EufyVacuumTests
     }
 
     [Theory]
-    [InlineData("T2351", "idle charging", "battery 76%; filter 85% | mop 21 hours; model RoboVac X10 Pro Omni (T2351)", "200", "{'warn':'Wheel_stuck'}", "Wheel Off Ground")]
+    [InlineData("T2351", "idle charging", "battery 76%; filter 85% | mop 21 hours; model RoboVac X10 Pro Omni (T2351)", "200", "{'warn':'Low_power'}", "Low Battery")]
     [InlineData("T2320", "idle charging", "battery 64%; model RoboVac X9 Pro (T2320)", "Standard", "{'error_code':'AxDYNg=='}", "Wheel Stuck")]
     [InlineData("T2290", "idle fully charged", "battery 100%; model RoboVac G30 Mop (T2290)", "Standard", "{'23':'BVIDCNk2'}", "Robot Trapped")]
     public void reportsDecodeAndANewErrorAlertsOnce(string model, string state, string details, string suction, string error, string alert)

@@ -135,7 +135,7 @@ public class PlatformTests : IDisposable
         kitchen.onAlert = (pair, message) => shown = message;
         Assert.True(Wait.until(() => kitchen.appliance.isAvailable, 10000));
         world.robot(kitchen.ID).set(new JObject { ["warn"] = "Wheel_stuck" });
-        Assert.True(Wait.until(() => shown == "Wheel Off Ground", 5000));
+        Assert.True(Wait.until(() => shown == "Wheel Stuck", 5000));
         Assert.Equal(shown, kitchen.lastAlert);
     }
 

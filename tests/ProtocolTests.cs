@@ -71,10 +71,15 @@ public class ProtocolTests
 
         byte[] xor = clientNonce.Zip(deviceNonce, (a, b) => (byte)(a ^ b)).ToArray();
         byte[] sessionKey = SOLNOTECAesGcm.encrypt(key, clientNonce.Take(12).ToArray(), xor, null).Take(16).ToArray();
+        Func<byte[], byte[]> open = f => SOLNOTECAesGcm.decrypt(sessionKey, f.Skip(18).Take(12).ToArray(), f.Skip(30).Take(f.Length - 34).ToArray(), f.Skip(4).Take(14).ToArray());
         byte[] data = client.encode(TuyaFrame.cControlNew, 3, "{\"data\":{\"dps\":{\"1\":1}}}");
-        byte[] plain = SOLNOTECAesGcm.decrypt(sessionKey, data.Skip(18).Take(12).ToArray(), data.Skip(30).Take(data.Length - 34).ToArray(), data.Skip(4).Take(14).ToArray());
+        byte[] plain = open(data);
         Assert.Equal("3.5", Encoding.ASCII.GetString(plain, 0, 3));
         Assert.Equal("{\"data\":{\"dps\":{\"1\":1}}}", Encoding.UTF8.GetString(plain, 15, plain.Length - 15));
+        // control and status carry the version header too; a heartbeat does not
+        Assert.Equal("3.5", Encoding.ASCII.GetString(open(client.encode(TuyaFrame.cControl, 4, "{}")), 0, 3));
+        Assert.Equal("3.5", Encoding.ASCII.GetString(open(client.encode(TuyaFrame.cStatus, 5, "{}")), 0, 3));
+        Assert.Equal("{}", Encoding.ASCII.GetString(open(client.encode(TuyaFrame.cHeartbeat, 6, "{}"))));
         // the device, still on the local key, cannot read it
         Assert.Empty(device.decode(new List<byte>(data)));
     }
@@ -123,7 +128,8 @@ public class ProtocolTests
         CrestronConsole.versionResponse = "CP4 cntrl eng";
         Assert.Equal(string.Empty, SOLNOTECHomeVersion.version());
         Assert.True(SOLNOTECHomeVersion.atLeast(1, 0, true));
-        CrestronConsole.versionResponse = "Version: 3.02.07 (3.2)";
+        // without the parenthesis, major and minor come from the version itself
+        CrestronConsole.versionResponse = "Version: 3.02.07";
         Assert.Equal("3.02.07", SOLNOTECHomeVersion.version());
         Assert.True(SOLNOTECHomeVersion.atLeast(3, 2));
         Assert.False(SOLNOTECHomeVersion.atLeast(3, 3));

@@ -63,6 +63,9 @@ public class SOLNOTECEufyTests : IDisposable
         Assert.Equal("127.0.0.2", saved[kitchen].ip);
         Assert.Equal("", saved[bedroom].ip);
         Assert.True(saved["AMP1000000000004"].cloud);
+        // only the local robot without an address is reported, not the cloud robot
+        Assert.Contains(errors, e => e.Contains("Bedroom"));
+        Assert.DoesNotContain(errors, e => e.Contains("Office"));
         Assert.False(eufy.wasRefused);
         Assert.True(available(kitchen));
         Assert.NotEqual(SOLNOTECApplianceStatus.offline, eufy.Devices[kitchen].status);

@@ -226,7 +226,9 @@ namespace SOLNOTEC.Devices
             SOLNOTECMqtt mqtt = client;
             ThreadPool.QueueUserWorkItem((state) =>
             {
-                if (mqtt != null && mqtt.Connect()) mqtt.Login();
+                bool due;
+                lock (sync) { due = !disposed && !wasRefused && tcp == transport; }
+                if (due && mqtt != null && mqtt.Connect()) mqtt.Login();
             });
 
             lock (sync)

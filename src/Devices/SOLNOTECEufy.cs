@@ -177,7 +177,7 @@ namespace SOLNOTEC.Devices {
               }
             }
           }
-          foreach(EufyRobotInfo r in robotList().Where(x => x.ip.Length == 0)) {
+          foreach(EufyRobotInfo r in robotList().Where(x => !x.cloud && x.ip.Length == 0)) {
             onError?.Invoke(af.ld(-2099750426) + displayName(r) + af.ld(-2099750450));
           }
           foreach(EufyRobotInfo r in robotList().Where(x => x.ip.Length > 0)) {

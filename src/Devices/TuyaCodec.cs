@@ -58,7 +58,7 @@ namespace SOLNOTEC.Devices
         }
 
         // commands sent without the 3.5 version header
-        private static readonly HashSet<int> cSessionlessCommands = new HashSet<int> { 7, 8, 10, 16, 18, 9, 3, 4, 5, 64 };
+        private static readonly HashSet<int> cSessionlessCommands = new HashSet<int> { 10, 16, 18, 9, 3, 4, 5, 64 };
 
         public string version
         {

@@ -104,9 +104,10 @@ namespace SOLNOTEC.License
                     return; // nothing trustworthy yet: asked again next call
                 }
                 // Group 1 is the version token, and groups 2 and 3 are the major and minor numbers
-                // from the parenthesis.
-                _major = int.Parse(match.Groups[2].Value);
-                _minor = int.Parse(match.Groups[3].Value);
+                // from the parenthesis; without it they are read from the token, "3.02.07" giving 3.2.
+                string[] numbers = match.Groups[2].Success ? new[] { match.Groups[2].Value, match.Groups[3].Value } : match.Groups[1].Value.Split('.');
+                int.TryParse(numbers[0], out _major);
+                int.TryParse(numbers.Length > 1 ? numbers[1] : string.Empty, out _minor);
                 // The version is stored last, so the cache only counts as a hit once major and
                 // minor are set.
                 _version = match.Groups[1].Value;
