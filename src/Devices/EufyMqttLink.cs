@@ -223,19 +223,17 @@ namespace SOLNOTEC.Devices
         {
             if (onConsole != null) onConsole(EufyText.Tuple_Literal_47);
 
-            SOLNOTECMqtt mqtt = client;
-            ThreadPool.QueueUserWorkItem((state) =>
-            {
-                bool due;
-                lock (sync) { due = !disposed && !wasRefused && tcp == transport; }
-                if (due && mqtt != null && mqtt.Connect()) mqtt.Login();
-            });
-
             lock (sync)
             {
                 // Callbacks from a transport that has since been replaced, or arriving after
                 // disposal or refusal, must not start a retry.
                 if (disposed || wasRefused || tcp != transport) return;
+
+                SOLNOTECMqtt mqtt = client;
+                ThreadPool.QueueUserWorkItem((state) =>
+                {
+                    if (mqtt.Connect()) mqtt.Login();
+                });
 
                 if (retryTimer != null) retryTimer.Dispose();
                 retryTimer = new SOLNOTECTimer((state) =>
