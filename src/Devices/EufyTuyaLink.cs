@@ -171,14 +171,14 @@ namespace SOLNOTEC.Devices
 				var epoch = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 				if (_codec.version == TuyaCodec.cV35)
 				{
-					frame = _codec.encode(13, ++_seq, new JObject {
+					frame = _codec.encode(TuyaFrame.cControlNew, ++_seq, new JObject {
 						{ "protocol", 5 },
 						{ "t", epoch },
 						{ "data", new JObject { { "dps", dps } } } }.ToString(Newtonsoft.Json.Formatting.None));
 				}
 				else
 				{
-					frame = _codec.encode(7, ++_seq, new JObject {
+					frame = _codec.encode(TuyaFrame.cControl, ++_seq, new JObject {
 						{ "devId", _id },
 						{ "uid", string.Empty },
 						{ "t", epoch.ToString() },
@@ -216,7 +216,7 @@ namespace SOLNOTEC.Devices
 					_lastRx = DateTime.UtcNow;
 				}
 
-				if (_codec.version == TuyaCodec.cV35 && !v34startSession(link))
+				if (_codec.version == TuyaCodec.cV35 && !v35startSession(link))
 				{
 				  tuyaRetry(link);	// didn't get that done, try the other version of the protocol
 					return;
@@ -266,23 +266,23 @@ namespace SOLNOTEC.Devices
 		/// v3.5 key negotiation: SESS_KEY_NEG_START out, SESS_KEY_NEG_RESPONSE (4) in, verified and
 		/// answered with FINISH (done).
 		/// </summary>
-		private bool v34startSession(SOLNOTECTcp link)
+		private bool v35startSession(SOLNOTECTcp link)
 		{
 			onConsole?.Invoke("Tuya::encoding SESS_KEY_NEG_START " + _id);
 			// The event is reset before the start frame goes out, so a reply left from an earlier
 			// attempt cannot satisfy this wait.
 			_resp.Reset();
-			_resp34 = null;
+			_resp35 = null;
 
 			byte[] start;
 			lock (_lock) start = _codec.sessionStart(++_seq);
 			if (!link.TxSend(start)) return false;
 			// Fails if no reply (command 4) arrives within 5 s, which makes the caller switch
 			// protocol version.
-			if (!_resp.WaitOne(5000) || _resp34 == null) return false;
+			if (!_resp.WaitOne(5000) || _resp35 == null) return false;
 
 			byte[] answer;
-			lock (_lock) answer = _codec.sessionAnswer(_resp34, ++_seq);
+			lock (_lock) answer = _codec.sessionAnswer(_resp35, ++_seq);
 			// A null answer means the codec rejected the device reply.
 			return answer != null && link.TxSend(answer);
 		}
@@ -294,13 +294,13 @@ namespace SOLNOTEC.Devices
 			{
 				var epoch = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
 				if (_codec.version != TuyaCodec.cV35)
-				  ping = _codec.encode(10, ++_seq, new JObject {
+				  ping = _codec.encode(TuyaFrame.cQuery, ++_seq, new JObject {
 					{ "devId", _id },
 					{ "gwId", _id },
 					{ "uid", _id },
 					{ "t", epoch } }.ToString(Newtonsoft.Json.Formatting.None));
 				else
-				  ping = _codec.encode(16, ++_seq, "{}");
+				  ping = _codec.encode(TuyaFrame.cQueryNew, ++_seq, "{}");
 			}
 			link.TxSend(ping);
 		}
@@ -336,7 +336,7 @@ namespace SOLNOTEC.Devices
 			}
 			byte[] beat;
 			// Heartbeats use sequence 0 and leave _seq unchanged.
-			lock (_lock) beat = _codec.encode(9, 0, new JObject {{ "devId", _id }, { "uid", _id }}.ToString(Newtonsoft.Json.Formatting.None));
+			lock (_lock) beat = _codec.encode(TuyaFrame.cHeartbeat, 0, new JObject {{ "devId", _id }, { "uid", _id }}.ToString(Newtonsoft.Json.Formatting.None));
 			link.TxSend(beat);
 		}
 
@@ -376,7 +376,7 @@ namespace SOLNOTEC.Devices
 
 		private void tuyaRx(SOLNOTECTcp link, byte[] b)
 		{
-			var frames = new List<TuyaFrame>();
+			List<TuyaFrame> frames;
 			lock (_lock)
 			{
 				if (link != _tcp) return;
@@ -402,14 +402,14 @@ namespace SOLNOTEC.Devices
 			_lastRx = DateTime.UtcNow;
 
 			// v3.5 key negotiation reply
-			if (f.command == 4)
+			if (f.command == TuyaFrame.cSessionReply)
 			{
-				_resp34 = f;
+				_resp35 = f;
 				_resp.Set();
 				return;
 			}
 			
-			if (f.command == 9)
+			if (f.command == TuyaFrame.cHeartbeat)
 			{	// heartbeat reply
 				_stage2 = true;
 				return;
@@ -420,7 +420,7 @@ namespace SOLNOTEC.Devices
 			{
 				// A non-JSON reply to the begin (10/16) or control (7/13) commands still shows the
 				// session works.
-				if (f.command == 10 || f.command == 16 || f.command == 7 || f.command == 13)
+				if (f.command == TuyaFrame.cQuery || f.command == TuyaFrame.cQueryNew || f.command == TuyaFrame.cControl || f.command == TuyaFrame.cControlNew)
 				{
 					_stage2 = true;
 				}
@@ -474,7 +474,7 @@ namespace SOLNOTEC.Devices
 			tuyaDisableHB();	// drop the (soon moot) heartbeat too
 			// The immediate relink runs on the thread pool because Link may be called from this
 			// client's own handler thread.
-			System.Threading.ThreadPool.QueueUserWorkItem(relink);
+			ThreadPool.QueueUserWorkItem(relink);
 			// Not-ready is reported only once, on the change from ready.
 			if (wasReady) onReady?.Invoke(false);
 		}
@@ -503,7 +503,7 @@ namespace SOLNOTEC.Devices
 	#region Instance Data
 
 		private TuyaCodec _codec;
-		private TuyaFrame _resp34;
+		private TuyaFrame _resp35;
 		private readonly string _id;
 		private readonly object _lock = new object();
 		private readonly List<byte> _rx = new List<byte>();
