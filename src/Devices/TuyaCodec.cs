@@ -40,7 +40,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private byte[] sessionKey;                 // 3.5 session key, null until negotiated
         private byte[] randomLocal;
-        private string cVersion;
+        private string currentVersion;
         private static uint[] crcTable;
         /// <summary>
         /// Discovery broadcasts use this fixed key, the MD5 of a fixed string. That gives a 16-byte
@@ -58,16 +58,16 @@ namespace SOLNOTEC.Devices
         }
 
         // commands sent without the 3.5 version header
-        private static readonly HashSet<int> cSessionlessCommands = new HashSet<int> { 10, 16, 18, 9, 3, 4, 5, 64 };
+        private static readonly HashSet<int> cSessionlessCommands = new HashSet<int> { TuyaFrame.cQuery, TuyaFrame.cQueryNew, 18, TuyaFrame.cHeartbeat, TuyaFrame.cSessionStart, TuyaFrame.cSessionReply, TuyaFrame.cSessionFinish, 64 };
 
         public string version
         {
-            get { return cVersion; }
+            get { return currentVersion; }
         }
 
         private void setVersion(string value)
         {
-            cVersion = value;
+            currentVersion = value;
         }
 
         public bool hasSession
@@ -103,7 +103,7 @@ namespace SOLNOTEC.Devices
             List<byte> body = new List<byte>();
             // Commands 9, 10 and 16 go without the 15-byte version header. Every other command
             // carries "3.3" plus 12 zero bytes.
-            if (command != 9 && command != 10 && command != 16)
+            if (command != TuyaFrame.cHeartbeat && command != TuyaFrame.cQuery && command != TuyaFrame.cQueryNew)
             {
                 body.AddRange(Encoding.ASCII.GetBytes(cV33));
                 body.AddRange(new byte[12]); // "3.3" header of encoded commands
@@ -111,7 +111,7 @@ namespace SOLNOTEC.Devices
             // An empty payload is sent with no ciphertext at all, not as one block of PKCS7
             // padding.
             if (payload.Length != 0)
-                body.AddRange(encrypt33(payload, true));
+                body.AddRange(crypt33(payload, true));
             List<byte> frame = new List<byte>();
             frame.AddRange(TuyaCodec.be(cPrefix55));
             frame.AddRange(TuyaCodec.be(seq));
@@ -138,7 +138,7 @@ namespace SOLNOTEC.Devices
             body.AddRange(payload);
             // Commands 3 and 5 are handshake messages, so they are always sealed with the local
             // key even when a session key exists.
-            byte[] key = command == 3 || command == 5 || sessionKey == null ? localKey : sessionKey;
+            byte[] key = command == TuyaFrame.cSessionStart || command == TuyaFrame.cSessionFinish || sessionKey == null ? localKey : sessionKey;
             // Every frame gets a fresh random nonce, which travels in clear after the AAD.
             byte[] nonce = new byte[12];
             using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
@@ -298,7 +298,7 @@ namespace SOLNOTEC.Devices
             {
                 // Only block-aligned data is decrypted. Anything else is passed through as raw
                 // bytes.
-                result.payload = sizeEncrypted % 16 == 0 ? encrypt33(encrypted, false) : encrypted;
+                result.payload = sizeEncrypted % 16 == 0 ? crypt33(encrypted, false) : encrypted;
             }
             catch
             {
@@ -398,7 +398,7 @@ namespace SOLNOTEC.Devices
 
         // ------------------------------------------------------ primitives
 
-        private byte[] encrypt33(byte[] payload, bool encrypt)
+        private byte[] crypt33(byte[] payload, bool encrypt)
         {
             using (Aes aes = Aes.Create())
             {

@@ -25,7 +25,7 @@ namespace SOLNOTEC.Devices
 
         private uint sequence;
         private int cmd;
-        private int status;
+        private int code;
         /// <summary>
         /// The payload starts empty, so a frame with no body has an empty payload and not null.
         /// </summary>
@@ -49,8 +49,8 @@ namespace SOLNOTEC.Devices
 
         public int returnCode
         {
-            get { return status; }
-            set { status = value; }
+            get { return code; }
+            set { code = value; }
         }
 
         public byte[] payload
