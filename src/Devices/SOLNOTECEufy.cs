@@ -48,7 +48,7 @@ namespace SOLNOTEC.Devices {
       }
     }
 
-    private int robotPortValue = 6668;
+    private int robotPortValue = EufyTuyaLink.cPort;
     private int mqttPortValue = 8883;
 
     public int robotPort {
@@ -273,7 +273,7 @@ namespace SOLNOTEC.Devices {
 
     private void addDevice(EufyRobotInfo robot) {
       EufyVacuum? vac = null;
-      bool ins = false;
+      bool added = false;
       lock(stateLock) {
         if(disposed) {
           return;
@@ -282,17 +282,17 @@ namespace SOLNOTEC.Devices {
           vac = new EufyVacuum(robot);
           vac.onConsole = onConsole;
           vac.onException = onException;
-          vac.onAlert = new Action<EufyVacuum, string>((v, k) => onAlert?.Invoke(v, k));
+          vac.onAlert = (v, alert) => onAlert?.Invoke(v, alert);
           Devices[robot.id] = vac;
-          ins = true;
+          added = true;
         }
         else {
           vac.setInfo(robot);
         }
         // Reassigned on every call, so an existing vacuum also sends through the current links.
-        vac.send = new Func<JObject, bool>(d => sendCommand(vac, d));
+        vac.send = d => sendCommand(vac, d);
       }
-      if(ins) {
+      if(added) {
         onAdd?.Invoke(vac);
       }
     }
@@ -325,7 +325,7 @@ namespace SOLNOTEC.Devices {
     private SOLNOTECUdpListener createListener(int port) {
       SOLNOTECUdpListener listener = new SOLNOTECUdpListener(port) {
         traceRx = false, onConsole = onConsole, onException = onException,
-        onDataBytes = new Action<IPEndPoint, byte[]>(onBroadcast) };
+        onDataBytes = onBroadcast };
       listener.Start();
       return listener;
     }
@@ -409,9 +409,9 @@ namespace SOLNOTEC.Devices {
           // An explicit protocol version wins. Otherwise the model's default is used.
           string version = robot.version.Length > 0 ? robot.version : EufyModels.find(robot.model).tuyaVersion;
           link = new EufyTuyaLink(robot.id, robot.localKey, version) { port = robotPort, onConsole = onConsole,
-            onException = onException, onReady = new Action<bool>(b => onTuyaReady(robot, vac, b)),
-            onDps = new Action<JObject>(d => onTuyaDps(robot, vac, d)),
-            onVersion = new Action<string>(v => onTuyaVersion(robot, vac, v)) };
+            onException = onException, onReady = b => onTuyaReady(robot, vac, b),
+            onDps = d => onTuyaDps(robot, vac, d),
+            onVersion = v => onTuyaVersion(robot, vac, v) };
           tuyaLinks[robot.id] = link;
         }
       }
@@ -458,9 +458,9 @@ namespace SOLNOTEC.Devices {
           mqttLink = new EufyMqttLink();
           mqttLink.onConsole = onConsole;
           mqttLink.onException = onException;
-          mqttLink.onReady = new Action<bool>(onMqttReady);
-          mqttLink.onDps = new Action<string, JObject>(onMqttDps);
-          mqttLink.onRefused = new Action<string>(onMqttRefused);
+          mqttLink.onReady = onMqttReady;
+          mqttLink.onDps = onMqttDps;
+          mqttLink.onRefused = onMqttRefused;
         }
         link = mqttLink;
       }

@@ -76,7 +76,7 @@ namespace SOLNOTEC.SDK.Eufy.Platform
         /// </summary>
         public override void Dispose()
         {
-            onConsole?.Invoke($"Dispose");
+            onConsole?.Invoke("Dispose");
             // Set before disposing the cloud so a link in progress on another thread returns
             // instead of retrying or reporting.
             _disposing = true;
