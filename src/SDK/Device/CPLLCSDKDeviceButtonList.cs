@@ -35,13 +35,13 @@ namespace SOLNOTEC.SDK.Device
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            return new CPLLCSDKExtensionUIButtonList(eri(), erj().coverType, 100, item, number);
+            return new CPLLCSDKExtensionUIButtonList(listOwner(), buttonsDevice().coverType, 100, item, number);
         }
 
         /// <summary>
         /// The device.
         /// </summary>
-        protected SOLNOTECBaseDevice bff()
+        protected SOLNOTECBaseDevice baseDevice()
         {
             return device;
         }
@@ -49,7 +49,7 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// The owner.
         /// </summary>
-        protected ICPLLCOwner eri()
+        protected ICPLLCOwner listOwner()
         {
             return owner;
         }
@@ -57,7 +57,7 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// The device as a list of buttons.
         /// </summary>
-        protected SOLNOTECListButtonsDevice erj()
+        protected SOLNOTECListButtonsDevice buttonsDevice()
         {
             return device;
         }

@@ -10,11 +10,11 @@ namespace SOLNOTEC.SDK.Device
         }
         protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke(string.Format("SDKEufyPlatform.TesterClass.newList.Device: {0} {1} {2}", bff().Name, item, number));
+            onConsole?.Invoke(string.Format("SDKEufyPlatform.TesterClass.newList.Device: {0} {1} {2}", baseDevice().Name, item, number));
             // The base class builds its list through this override, so this interlock list type is
             // what _list holds; Current and setMode rely on that cast and do nothing when it
             // fails.
-            return new CPLLCSDKExtensionUIListInterlock(eri(), erj().coverType, 100, item, number);
+            return new CPLLCSDKExtensionUIListInterlock(listOwner(), buttonsDevice().coverType, 100, item, number);
         }
         /// <summary>
         /// Yields an empty string rather than null when no interlock list exists or it has no
@@ -23,7 +23,7 @@ namespace SOLNOTEC.SDK.Device
         public string Current => (_list as CPLLCSDKExtensionUIListInterlock)?.Current ?? string.Empty;       
         public void setMode(string mode)
         {
-            onConsole?.Invoke("SDKEufyPlatform.TesterClass.setMode.Device: " + bff().Name + " " + mode);
+            onConsole?.Invoke("SDKEufyPlatform.TesterClass.setMode.Device: " + baseDevice().Name + " " + mode);
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
     }
