@@ -75,54 +75,54 @@ namespace SOLNOTEC.Devices {
         /// </summary>
         public bool isNovel => mNovel;
         /// <summary>Creates a vacuum from its definition entry and adds its controls; a stored status is applied before the controls are first rendered.</summary>
-        public EufyVacuum(EufyRobotInfo info) { defined(info); defined(EufyModels.find(info.model)); mNovel = (model.isNovel || info.cloud); ID = info.id; Name = (info.name.Length > 0 ? info.name : model.name); Manufacturer = "Anker Innovations Limited"; Model = model.ToString(); SerialNumber = info.id; FirmwareVersion = info.firmware; Address = info.ip; applianceType = "vacuum"; isAvailable = false; hasStart = true; hasStop = true; alerts = (mNovel ? cErrorCodes.Values.Distinct().ToList() : cLegacyErrors.Values.Distinct().ToList()); alerts.Add(cOtherError); commands = new System.Collections.Generic.List<SOLNOTECApplianceCommand> { new SOLNOTECApplianceCommand { id = cPause, name = "Pause" }, new SOLNOTECApplianceCommand { id = cResume, name = "Resume" }, new SOLNOTECApplianceCommand { id = cDock, name = "Dock" }, new SOLNOTECApplianceCommand { id = cSpot, name = "Spot" }, new SOLNOTECApplianceCommand { id = cLocate, name = "Locate" } }; modes = new System.Collections.Generic.List<SOLNOTECApplianceMode> { new SOLNOTECApplianceMode { id = cSuction, name = "Suction Power", choices = suctionChoices().Select(word).ToList() } }; if (info.dps.Length > 0) { try { apply(Newtonsoft.Json.Linq.JObject.Parse(info.dps), false); } catch { } } try { displayState(); } catch (System.Exception catcherr) { onException?.Invoke("EufyVacuum serialize", catcherr); } }
+        public EufyVacuum(EufyRobotInfo info) { assignInfo(info); assignModel(EufyModels.find(info.model)); mNovel = (model.isNovel || info.cloud); ID = info.id; Name = (info.name.Length > 0 ? info.name : model.name); Manufacturer = "Anker Innovations Limited"; Model = model.ToString(); SerialNumber = info.id; FirmwareVersion = info.firmware; Address = info.ip; applianceType = "vacuum"; isAvailable = false; hasStart = true; hasStop = true; alerts = (mNovel ? cErrorCodes.Values.Distinct().ToList() : cLegacyErrors.Values.Distinct().ToList()); alerts.Add(cOtherError); commands = new List<SOLNOTECApplianceCommand> { new SOLNOTECApplianceCommand { id = cPause, name = "Pause" }, new SOLNOTECApplianceCommand { id = cResume, name = "Resume" }, new SOLNOTECApplianceCommand { id = cDock, name = "Dock" }, new SOLNOTECApplianceCommand { id = cSpot, name = "Spot" }, new SOLNOTECApplianceCommand { id = cLocate, name = "Locate" } }; modes = new List<SOLNOTECApplianceMode> { new SOLNOTECApplianceMode { id = cSuction, name = "Suction Power", choices = suctionChoices().Select(word).ToList() } }; if (info.dps.Length > 0) { try { apply(JObject.Parse(info.dps), false); } catch { } } try { displayState(); } catch (Exception catcherr) { onException?.Invoke("EufyVacuum serialize", catcherr); } }
         /// <summary>The device record this device was made from, refreshed by a rediscovery.</summary>
         public EufyRobotInfo info => mInfo;
-        private void defined(EufyRobotInfo b) => mInfo = b;
+        private void assignInfo(EufyRobotInfo value) => mInfo = value;
         /// <summary>The robot's model.</summary>
         public EufyModel model => mModel;
-        private void defined(EufyModel b) => mModel = b;
+        private void assignModel(EufyModel value) => mModel = value;
         /// <summary>The last reported battery level in percent, or 0 before any answer.</summary>
         public int battery => mBattery;
-        private void defined(int b) => mBattery = b;
+        private void assignBattery(int value) => mBattery = value;
         /// <summary>The reported error in plain language, or empty.</summary>
         public string error => mError;
         /// <summary>Records a rediscovery's fresher record: name, firmware and address.</summary>
-        public void setInfo(EufyRobotInfo fresh) { onConsole?.Invoke("EufyVacuum " + Name + ": serial updated."); lock (mLock) { defined(fresh); if (fresh.name.Length > 0) { Name = fresh.name; } if (fresh.firmware.Length > 0) { FirmwareVersion = fresh.firmware; } Address = fresh.ip; } }
+        public void setInfo(EufyRobotInfo fresh) { onConsole?.Invoke("EufyVacuum " + Name + ": serial updated."); lock (mLock) { assignInfo(fresh); if (fresh.name.Length > 0) { Name = fresh.name; } if (fresh.firmware.Length > 0) { FirmwareVersion = fresh.firmware; } Address = fresh.ip; } }
         /// <summary>Records whether the robot is reachable.</summary>
         public void setOnline(bool online) { onConsole?.Invoke(string.Format("EufyVacuum {0}: online updated to {1}.", Name, online)); lock (mLock) { isAvailable = online; displayState(); } }
         /// <summary>Applies reported status values; reports whether anything changed.</summary>
-        public bool apply(Newtonsoft.Json.Linq.JObject dps) => apply(dps, true);
-        // merges the values, derives the error and redraws the controls; d marks a live report, which raises alerts and marks the robot seen.
-        private bool apply(Newtonsoft.Json.Linq.JObject b, bool d) { onConsole?.Invoke("EufyVacuum " + Name + ": json dps updated. " + b?.ToString(Formatting.None)); if (b == null) { return false; } string e; string g = null; bool changed; lock (mLock) { string h = ToString(); foreach (Newtonsoft.Json.Linq.JProperty k in b.Properties()) { mDps[k.Name] = k.Value.DeepClone(); } if (!mNovel) { if (b.Properties().Any(n => int.TryParse(n.Name, out _))) { mNovel = true; alerts = cErrorCodes.Values.Distinct().Concat(new string[] { cOtherError }).ToList(); SOLNOTECApplianceMode m = modes.FirstOrDefault(o => o.id == cSuction); if (m != null) { m.choices = suctionChoices().Select(word).ToList(); } } } e = (mNovel ? knownError() : legacyError()); if (e != mError) { mError = e; if (e.Length > 0 & d) { g = (alerts.Contains(e) ? e : cOtherError); lastAlert = g; lastAlertTime = System.DateTime.Now; } } if (d) { lastSeen = System.DateTime.Now; isAvailable = true; } try { displayState(); } catch (System.Exception catcherr) { onException?.Invoke("EufyVacuum apply", catcherr); } changed = ToString() != h; } if (g != null) { onAlert?.Invoke(this, g); } return changed; }
+        public bool apply(JObject dps) => apply(dps, true);
+        // merges the values, derives the error and redraws the controls; live marks a live report, which raises alerts and marks the robot seen.
+        private bool apply(JObject dps, bool live) { onConsole?.Invoke("EufyVacuum " + Name + ": json dps updated. " + dps?.ToString(Formatting.None)); if (dps == null) { return false; } string error; string alert = null; bool changed; lock (mLock) { string before = ToString(); foreach (JProperty property in dps.Properties()) { mDps[property.Name] = property.Value.DeepClone(); } if (!mNovel) { if (dps.Properties().Any(p => int.TryParse(p.Name, out _))) { mNovel = true; alerts = cErrorCodes.Values.Distinct().Concat(new string[] { cOtherError }).ToList(); SOLNOTECApplianceMode mode = modes.FirstOrDefault(m => m.id == cSuction); if (mode != null) { mode.choices = suctionChoices().Select(word).ToList(); } } } error = (mNovel ? novelError() : legacyError()); if (error != mError) { mError = error; if (error.Length > 0 && live) { alert = (alerts.Contains(error) ? error : cOtherError); lastAlert = alert; lastAlertTime = DateTime.Now; } } if (live) { lastSeen = DateTime.Now; isAvailable = true; } try { displayState(); } catch (Exception catcherr) { onException?.Invoke("EufyVacuum apply", catcherr); } changed = ToString() != before; } if (alert != null) { onAlert?.Invoke(this, alert); } return changed; }
         // decodes the newer models' error value; empty when no code is set, the plain-language name when known, otherwise the code itself.
-        private string knownError() { ProtoMessage e = EufyProto.decodeDp(docString(model.errorDp)); if (e == null) { return string.Empty; } System.Collections.Generic.List<int> k = e.numbers(2).Concat(e.message(10).numbers(1)).Where(n => n != 0).Select(m => (int)m).ToList(); if (k.Count == 0) { return string.Empty; } string n; return (cErrorCodes.TryGetValue(k[0], out n) ? n : string.Format("Unknown code {0}", k[0])); }
+        private string novelError() { ProtoMessage message = EufyProto.decodeDp(docString(model.errorDp)); if (message == null) { return string.Empty; } List<int> codes = message.numbers(2).Concat(message.message(10).numbers(1)).Where(c => c != 0).Select(c => (int)c).ToList(); if (codes.Count == 0) { return string.Empty; } string name; return (cErrorCodes.TryGetValue(codes[0], out name) ? name : string.Format("Unknown code {0}", codes[0])); }
         /// <summary>
         /// An empty value, "none" or "No_error", in any case, means no error. A value outside the
         /// table is shown as "Unknown code " followed by that value.
         /// </summary>
-        private string legacyError() { string e = docString("warn"); if (e.Length == 0 || e.Equals("none", StringComparison.OrdinalIgnoreCase) || e.Equals("No_error", StringComparison.OrdinalIgnoreCase)) { return string.Empty; } string g; return (cLegacyErrors.TryGetValue(e, out g) ? g : "Unknown code " + e); }
+        private string legacyError() { string warn = docString("warn"); if (warn.Length == 0 || warn.Equals("none", StringComparison.OrdinalIgnoreCase) || warn.Equals("No_error", StringComparison.OrdinalIgnoreCase)) { return string.Empty; } string name; return (cLegacyErrors.TryGetValue(warn, out name) ? name : "Unknown code " + warn); }
         // the suction choices: the fixed levels of the newer models, otherwise the model's own list or a default pair.
-        private System.Collections.Generic.List<string> suctionChoices() => mNovel ? new System.Collections.Generic.List<string> { cCleanWords[0], cCleanWords[1], cCleanWords[2], cCleanWords[3] } : (model.suction.Count > 0 ? model.suction : new System.Collections.Generic.List<string> { cCleanWords[1], cCleanWords[3] });
+        private List<string> suctionChoices() => mNovel ? new List<string> { cCleanWords[0], cCleanWords[1], cCleanWords[2], cCleanWords[3] } : (model.suction.Count > 0 ? model.suction : new List<string> { cCleanWords[1], cCleanWords[3] });
         /// <summary>
         /// Capitalises each underscore-separated part and joins the parts with spaces, so
         /// "max_plus" becomes "Max Plus".
         /// </summary>
-        private static string word(string b) => string.Join(" ", b.Split('_').Select(c => char.ToUpperInvariant(c[0]) + c.Substring(1)));
+        private static string word(string text) => string.Join(" ", text.Split('_').Select(part => char.ToUpperInvariant(part[0]) + part.Substring(1)));
         /// <summary>
         /// A key that is absent is passed on as a null token.
         /// </summary>
-        private string docString(string b) => EufyText.str(mDps[b]);
+        private string docString(string key) => EufyText.str(mDps[key]);
         /// <summary>
         /// Reads the value as an invariant-culture number rounded to an int, so "87.6" gives 88. It
         /// is null when the key is absent or not numeric.
         /// </summary>
-        private int? docNumber(string b) { JToken d = mDps[b]; if (d == null) { return null; } double e; return (double.TryParse(EufyText.str(d), NumberStyles.Float, CultureInfo.InvariantCulture, out e) ? (int)Math.Round(e) : (int?)null); }
+        private int? docNumber(string key) { JToken token = mDps[key]; if (token == null) { return null; } double number; return (double.TryParse(EufyText.str(token), NumberStyles.Float, CultureInfo.InvariantCulture, out number) ? (int)Math.Round(number) : (int?)null); }
         // renders the controls from what is known and the present availability: run state, status line, commands, suction mode and details.
         private void displayState() {
-            JToken token; System.Collections.Generic.List<string> lines; string text, level; ProtoMessage param, suction; int? reported, mopTime, filter; bool running, paused, job;
+            JToken token; List<string> lines; string text, level; ProtoMessage param, suction; int? reported, mopTime, filter; bool running, paused, job;
             // Each protocol fills the same four values: text, running, paused and job.
-            if (mNovel) { read(out text, out running, out paused, out job); } else { rest(out text, out running, out paused, out job); }
+            if (mNovel) { novelStatus(out text, out running, out paused, out job); } else { legacyStatus(out text, out running, out paused, out job); }
             // The order matters: offline wins over everything, a pause wins over running, and
             // finished is shown only after a cleaning job was seen running and the robot has since
             // stopped. A running robot arms that flag only when it is on a cleaning job, so
@@ -145,12 +145,12 @@ namespace SOLNOTEC.Devices {
             // A numeric level is an index into the newer models' levels, and one outside 0 to 4
             // shows no value. A text level is shown as reported, so "max_plus" reads "Max Plus".
             if (mode != null) { token = mDps[(mNovel ? "cleaning_mode" : model.suctionDp)]; level = (token == null ? string.Empty : (token.Type == JTokenType.Integer ? ((int)(long)token >= 0 && (int)(long)token < cCleanWords.Length ? cCleanWords[(int)(long)token] : string.Empty) : EufyText.str(token))); mode.value = (level.Length > 0 ? word(level) : string.Empty); mode.enabled = this.isAvailable; }
-            lines = new System.Collections.Generic.List<string>();
+            lines = new List<string>();
             // The older models report the battery under "elec"; the newer ones use the model's own
             // key.
             reported = docNumber((mNovel ? model.batteryDp : "elec"));
             // Without a fresh reading, the previous battery level is kept.
-            if (reported.HasValue) { defined(reported.Value); }
+            if (reported.HasValue) { assignBattery(reported.Value); }
             // A level of 0 also covers "never reported", so it is not listed.
             if (battery > 0) { lines.Add(string.Format("battery {0}%", battery)); }
             // The suction level sits in field 1 of message 4 inside message 1 of clean_param.
@@ -161,53 +161,53 @@ namespace SOLNOTEC.Devices {
             details = lines;
         }
         /// <summary>Translates the newer models' status value into a status text and whether the robot is running, paused, or on a cleaning job.</summary>
-        private void read(out string a, out bool running, out bool paused, out bool finished) { running = paused = finished = false; a = string.Empty; ProtoMessage decoded = EufyProto.decodeDp(docString(model.statusDp)); if (decoded == null) { return; } ProtoMessage status = (model.statusDp == "work_status" && decoded.has(1) ? decoded.message(1) : decoded); bool wash = status.has(11); switch (status.integer(2))
+        private void novelStatus(out string text, out bool running, out bool paused, out bool job) { running = paused = job = false; text = string.Empty; ProtoMessage decoded = EufyProto.decodeDp(docString(model.statusDp)); if (decoded == null) { return; } ProtoMessage state = (model.statusDp == "work_status" && decoded.has(1) ? decoded.message(1) : decoded); bool wash = state.has(11); switch (state.integer(2))
                 {
-                    case 0: a = "idle"; return;
-                    case 1: a = "sleeping"; return;
-                    case 2: a = "returning to dock"; return;
+                    case 0: text = "idle"; return;
+                    case 1: text = "sleeping"; return;
+                    case 2: text = "returning to dock"; return;
                     case 3:
                         // Message 11 marks a robot with a wash base, which changes the wording of
                         // the docked and returning states.
                         if (wash)
                         {
-                            a = "drying mop pads";
+                            text = "drying mop pads";
                             running = true;
                             return;
                         }
                         // Field 1 of message 3 set to 1 means the battery is full.
-                        a = (status.message(3).integer(1) == 1 ? "fully charged" : "charging");
+                        text = (state.message(3).integer(1) == 1 ? "fully charged" : "charging");
                         return;
-                    case 4: a = "self-repairing"; running = true; return;
+                    case 4: text = "self-repairing"; running = true; return;
                     case 5:
                         // Message 10 marks a sweep between refills. It takes precedence over a
                         // room or zone job in message 7.
-                        if (status.has(10))
+                        if (state.has(10))
                         {
-                            a = "sweeping between refills";
+                            text = "sweeping between refills";
                         }
-                        else if (status.has(7))
+                        else if (state.has(7))
                         {
                             // A value of 2 in message 7 means rooms; any other value means a zone.
-                            a = (status.message(7).integer(2) == 2 ? "cleaning selected rooms" : "cleaning selected zone");
+                            text = (state.message(7).integer(2) == 2 ? "cleaning selected rooms" : "cleaning selected zone");
                         }
                         else
                         {
                             // The cleaning kind is in field 1 of message 1.
-                            switch (status.message(1).integer(1))
+                            switch (state.message(1).integer(1))
                             {
-                                case 3: a = "spot cleaning"; break;
-                                case 2: a = "edge cleaning"; break;
-                                case 1: a = "auto cleaning"; break;
-                                default: a = "cleaning"; break;
+                                case 3: text = "spot cleaning"; break;
+                                case 2: text = "edge cleaning"; break;
+                                case 1: text = "auto cleaning"; break;
+                                default: text = "cleaning"; break;
                             }
                         }
                         // A 1 in field 1 of message 6 marks the job as paused, and that replaces
                         // the job text with "paused".
-                        if (status.message(6).integer(1) == 1)
+                        if (state.message(6).integer(1) == 1)
                         {
                             paused = true;
-                            a = "paused";
+                            text = "paused";
                         }
                         else
                         {
@@ -216,37 +216,37 @@ namespace SOLNOTEC.Devices {
                         // Only cleaning counts as a job, whether running or paused. Returning,
                         // washing and self-repair report running without a job, so they neither
                         // arm the finished state nor enable Pause.
-                        finished = !paused;
+                        job = !paused;
                         return;
-                    case 6: a = "washing mop"; running = true; return;
-                    case 7: a = (wash ? "returning to base" : "returning to charge"); running = true; return;
-                    case 8: a = "returning to self-repair position"; running = true; return;
-                    case 9: a = "docking to charge"; return;
+                    case 6: text = "washing mop"; running = true; return;
+                    case 7: text = (wash ? "returning to base" : "returning to charge"); running = true; return;
+                    case 8: text = "returning to self-repair position"; running = true; return;
+                    case 9: text = "docking to charge"; return;
                     // An unlisted state code is shown with its number.
-                    default: a = string.Format("code {0}", status.integer(2)); return;
+                    default: text = string.Format("code {0}", state.integer(2)); return;
                 }
         }
         /// <summary>Translates the older models' status text into a status text and whether the robot is running, paused, or on a cleaning job; an unknown status is shown as reported.</summary>
-        private void rest(out string a, out bool running, out bool paused, out bool finished) { finished = running = paused = false; string reported = docString("status"); 
+        private void legacyStatus(out string text, out bool running, out bool paused, out bool job) { job = running = paused = false; string reported = docString("status"); 
             JToken value = mDps["power"]; 
             switch (reported.ToLowerInvariant())
             {
                 case "running":
                     // The older models report "running" with power false while paused.
-                    if (value != null && value.Type == JTokenType.Boolean && !(bool)value) { paused = true; a = "paused"; return; }
-                    finished = running = true;
-                    a = (docString("work_mode").Equals("Spot", StringComparison.OrdinalIgnoreCase) ? "spot cleaning" : "cleaning");
+                    if (value != null && value.Type == JTokenType.Boolean && !(bool)value) { paused = true; text = "paused"; return; }
+                    job = running = true;
+                    text = (docString("work_mode").Equals("Spot", StringComparison.OrdinalIgnoreCase) ? "spot cleaning" : "cleaning");
                     return;
-                case "recharge": running = true; a = "returning to charge"; return;
-                case "going_to_charge": running = true; a = "returning to base"; return;
-                case "charging": a = "charging"; return;
-                case "completed": a = "fully charged"; return;
-                case "standby": a = "idle"; return;
-                case "sleeping": a = "sleeping"; return;
+                case "recharge": running = true; text = "returning to charge"; return;
+                case "going_to_charge": running = true; text = "returning to base"; return;
+                case "charging": text = "charging"; return;
+                case "completed": text = "fully charged"; return;
+                case "standby": text = "idle"; return;
+                case "sleeping": text = "sleeping"; return;
             }
             // A status not listed above is shown as the robot reported it, with no run or pause
             // flags.
-            a = reported;
+            text = reported;
         }
 
         #region Appliance commands
@@ -255,23 +255,23 @@ namespace SOLNOTEC.Devices {
         /// seen-running flag is cleared so finished refers to the new job only. With id 0, the
         /// newer command carries no field 1 and only the message in field 3.
         /// </summary>
-        public override void setStart() { onConsole?.Invoke("EufyVacuum " + Name + ": setStart()"); if (status == SOLNOTECApplianceStatus.paused) { setCommand(EufyVacuum.cResume);return; } mRunning = false; if (mNovel) { this.encode(0, new ProtoWriter().message(3, new ProtoWriter().number(1, 1))); } else { this.post(new JObject() { { "work_mode", model.autoWord } }); } }
-        public override void setStop() { onConsole?.Invoke("EufyVacuum " + Name + ": setStop()"); if (mNovel) { this.encode(12, null); } else { this.post(new JObject() { { "power", false } }); } }
-        public override void setCommand(string id) { onConsole?.Invoke("EufyVacuum " + Name + ": setCommand " + id); switch (id) { case cPause: if (mNovel) { this.encode(13, null); } else { this.post(new JObject() { { "power", false } }); } return; case cResume: if (mNovel) { this.encode(14, null); } else { this.post(new JObject() { { "power", true } }); } return; case cDock: if (mNovel) { this.encode(6, null); } else { this.post(new JObject() { { "go_home", true } }); } return; case cSpot: if (mNovel) { this.encode(3, new ProtoWriter().message(6, new ProtoWriter().number(1, 1))); } else { this.post(new JObject() { { "work_mode", "Spot" } }); } return; case cLocate: this.post(new JObject { { mNovel ? "find_robot" : "locate_position", true } }); return; } }
+        public override void setStart() { onConsole?.Invoke("EufyVacuum " + Name + ": setStart()"); if (status == SOLNOTECApplianceStatus.paused) { setCommand(cResume);return; } mRunning = false; if (mNovel) { encode(0, new ProtoWriter().message(3, new ProtoWriter().number(1, 1))); } else { post(new JObject() { { "work_mode", model.autoWord } }); } }
+        public override void setStop() { onConsole?.Invoke("EufyVacuum " + Name + ": setStop()"); if (mNovel) { encode(12, null); } else { post(new JObject() { { "power", false } }); } }
+        public override void setCommand(string id) { onConsole?.Invoke("EufyVacuum " + Name + ": setCommand " + id); switch (id) { case cPause: if (mNovel) { encode(13, null); } else { post(new JObject() { { "power", false } }); } return; case cResume: if (mNovel) { encode(14, null); } else { post(new JObject() { { "power", true } }); } return; case cDock: if (mNovel) { encode(6, null); } else { post(new JObject() { { "go_home", true } }); } return; case cSpot: if (mNovel) { encode(3, new ProtoWriter().message(6, new ProtoWriter().number(1, 1))); } else { post(new JObject() { { "work_mode", "Spot" } }); } return; case cLocate: post(new JObject { { mNovel ? "find_robot" : "locate_position", true } }); return; } }
         /// <summary>
         /// The choice must match one of the listed levels, ignoring case, or nothing is sent. A
         /// newer model reached through the cloud, or one that reports cleaning_mode as a number,
         /// gets the index: "turbo" is sent as 2. Any other robot gets the level word itself.
         /// </summary>
-        public override void setMode(string id, string choice) { onConsole?.Invoke("EufyVacuum " + Name + ": setMode " + id + " " + choice); if (id != cSuction) { return; } string matched = suctionChoices().FirstOrDefault(c => c.Equals(choice, StringComparison.OrdinalIgnoreCase)); if (matched == null) { return; } JToken value = mDps["cleaning_mode"]; if (mNovel) { if (info.cloud || value != null && value.Type == JTokenType.Integer) { this.post(new JObject { { "cleaning_mode", Array.IndexOf(cCleanWords, matched) } }); return; } } this.post(new JObject { { mNovel ? "cleaning_mode" : model.suctionDp, matched } }); }
+        public override void setMode(string id, string choice) { onConsole?.Invoke("EufyVacuum " + Name + ": setMode " + id + " " + choice); if (id != cSuction) { return; } string matched = suctionChoices().FirstOrDefault(c => c.Equals(choice, StringComparison.OrdinalIgnoreCase)); if (matched == null) { return; } JToken value = mDps["cleaning_mode"]; if (mNovel) { if (info.cloud || value != null && value.Type == JTokenType.Integer) { post(new JObject { { "cleaning_mode", Array.IndexOf(cCleanWords, matched) } }); return; } } post(new JObject { { mNovel ? "cleaning_mode" : model.suctionDp, matched } }); }
 
         /// <summary>
         /// An id of 0 leaves out field 1 entirely. The optional body is appended as raw bytes after
         /// it, and the whole message goes out as the mode_ctrl value.
         /// </summary>
-        private void encode(int id, ProtoWriter b) { ProtoWriter d = new ProtoWriter(); if (id != 0) { d.number(1, (ulong)id); } if (b != null) { d.raw(b.toArray()); } this.post(new JObject { { "mode_ctrl", EufyProto.encodeDp(d) } }); }
+        private void encode(int id, ProtoWriter body) { ProtoWriter writer = new ProtoWriter(); if (id != 0) { writer.number(1, (ulong)id); } if (body != null) { writer.raw(body.toArray()); } post(new JObject { { "mode_ctrl", EufyProto.encodeDp(writer) } }); }
         /// <summary> Hands a set of status values to the sender and logs when it was not sent.</summary>
-        private void post(JObject b) { onConsole?.Invoke("EufyVacuum " + Name + ": send " + b.ToString(Formatting.None)); if (!(send?.Invoke(b) ?? false)) { onConsole?.Invoke("EufyVacuum " + Name + ": send failed."); } }
+        private void post(JObject dps) { onConsole?.Invoke("EufyVacuum " + Name + ": send " + dps.ToString(Formatting.None)); if (!(send?.Invoke(dps) ?? false)) { onConsole?.Invoke("EufyVacuum " + Name + ": send failed."); } }
         #endregion
 
         /// <summary>
