@@ -50,14 +50,14 @@ public class MqttTests : IDisposable
     }
 
     [Theory]
-    [InlineData(false, EufyText.Tuple_Literal_23)]
-    [InlineData(true, EufyText.Tuple_Literal_24)]
+    [InlineData(false, EufyText.cBadUserNameOrPassword)]
+    [InlineData(true, EufyText.cNotAuthorized)]
     public void Refused_login_reports_onRefused_once_and_does_not_retry(bool foreign, string reason)
     {
         using EufyCloud cloud = new EufyCloud { cloudAddress = world.cloudAddress };
         Assert.True(cloud.signIn(email, password));
         JObject info = cloud.readMqttInfo();
-        info[EufyText.Tuple_Literal_16] = foreign ? Broker.thingName(world.accounts[1]) : "forged";
+        info[EufyText.cThingName] = foreign ? Broker.thingName(world.accounts[1]) : "forged";
         int refusals = 0;
         string said = null;
         using EufyMqttLink link = new EufyMqttLink();

@@ -50,74 +50,74 @@ namespace SOLNOTEC.Devices
     
         static EufyModels()
         {
-            add(EufyText.Tuple_Literal_59, EufyText.Tuple_Literal_60, restoredDps);
-            add(EufyText.Tuple_Literal_61, EufyText.Tuple_Literal_62, restoredDps);
-            add(EufyText.Tuple_Literal_63, EufyText.Tuple_Literal_64, restoredDps);
-            add(EufyText.Tuple_Literal_65, EufyText.Tuple_Literal_66, restoredDps);
-            add(EufyText.Tuple_Literal_67, EufyText.Tuple_Literal_68, restoredDps);
-            add(EufyText.Tuple_Literal_69, EufyText.Tuple_Literal_70, restoredDps);
-            add(EufyText.Tuple_Literal_71, EufyText.Tuple_Literal_72, restoredDps);
-            add(EufyText.Tuple_Literal_73, EufyText.Tuple_Literal_74, restoredDps);
-            add(EufyText.Tuple_Literal_75, EufyText.Tuple_Literal_76, restoredDps);
+            add(EufyText.cT2103, EufyText.cRoboVac11C, restoredDps);
+            add(EufyText.cT2117, EufyText.cRoboVac35C, restoredDps);
+            add(EufyText.cT2118, EufyText.cRoboVac30C, restoredDps);
+            add(EufyText.cT2119, EufyText.cRoboVac11S, restoredDps);
+            add(EufyText.cT2120, EufyText.cRoboVac15C, restoredDps);
+            add(EufyText.cT2123, EufyText.cRoboVac25C, restoredDps);
+            add(EufyText.cT2128, EufyText.cRoboVac15CMax, restoredDps);
+            add(EufyText.cT2130, EufyText.cRoboVac30CMax, restoredDps);
+            add(EufyText.cT2132, EufyText.cRoboVac25CMax, restoredDps);
 
-            add(EufyText.Tuple_Literal_77, EufyText.Tuple_Literal_78, alternateDps);
-            add(EufyText.Tuple_Literal_79, EufyText.Tuple_Literal_80, alternateDps);
-            add(EufyText.Tuple_Literal_81, EufyText.Tuple_Literal_82, alternateDps);
-            add(EufyText.Tuple_Literal_83, EufyText.Tuple_Literal_84, alternateDps);
-            add(EufyText.Tuple_Literal_85, EufyText.Tuple_Literal_86, alternateDps);
-            add(EufyText.Tuple_Literal_87, EufyText.Tuple_Literal_88, alternateDps);
+            add(EufyText.cT2150, EufyText.cRoboVacG10Hybrid, alternateDps);
+            add(EufyText.cT2250, EufyText.cRoboVacG30, alternateDps);
+            add(EufyText.cT2251, EufyText.cRoboVacG30Edge, alternateDps);
+            add(EufyText.cT2252, EufyText.cRoboVacG30Verge, alternateDps);
+            add(EufyText.cT2253, EufyText.cRoboVacG30Hybrid, alternateDps);
+            add(EufyText.cT2254, EufyText.cRoboVacG35, alternateDps);
 
-            add(EufyText.Tuple_Literal_89, EufyText.Tuple_Literal_90, new List<string>(new string[] { "200", "126" }));
-            add(EufyText.Tuple_Literal_91, EufyText.Tuple_Literal_92, new List<string>(new string[] { "200", "210", "126" }));
+            add(EufyText.cT2255, EufyText.cRoboVacG40, new List<string>(new string[] { "200", "126" }));
+            add(EufyText.cT2256, EufyText.cRoboVacG32Pro, new List<string>(new string[] { "200", "210", "126" }));
 
-            add(EufyText.Tuple_Literal_93, EufyText.Tuple_Literal_94, standardDps);
-            add(EufyText.Tuple_Literal_95, EufyText.Tuple_Literal_96, standardDps);
-            add(EufyText.Tuple_Literal_97, EufyText.Tuple_Literal_98, standardDps);
-            add(EufyText.Tuple_Literal_99, EufyText.Tuple_Literal_96, standardDps);
-            add(EufyText.Tuple_Literal_100, EufyText.Tuple_Literal_101, standardDps);
-            add(EufyText.Tuple_Literal_102, EufyText.Tuple_Literal_103, standardDps);
-            add(EufyText.Tuple_Literal_104, EufyText.Tuple_Literal_105, standardDps);
-            add(EufyText.Tuple_Literal_106, EufyText.Tuple_Literal_107, standardDps);
-            add(EufyText.Tuple_Literal_108, EufyText.Tuple_Literal_109, standardDps);
-            add(EufyText.Tuple_Literal_110, EufyText.Tuple_Literal_111, standardDps);
-            add(EufyText.Tuple_Literal_112, EufyText.Tuple_Literal_113, standardDps);
-            add(EufyText.Tuple_Literal_114, EufyText.Tuple_Literal_115, standardDps);
-            add(EufyText.Tuple_Literal_116, EufyText.Tuple_Literal_117, standardDps);
-            add(EufyText.Tuple_Literal_118, EufyText.Tuple_Literal_119, standardDps);
+            add(EufyText.cT2257, EufyText.cRoboVacG20, standardDps);
+            add(EufyText.cT2258, EufyText.cRoboVacG20Hybrid, standardDps);
+            add(EufyText.cT2259, EufyText.cRoboVacG32, standardDps);
+            add(EufyText.cT2258A, EufyText.cRoboVacG20Hybrid, standardDps);
+            add(EufyText.cT2270, EufyText.cRoboVacG35Plus, standardDps);
+            add(EufyText.cT2272, EufyText.cRoboVacG30PlusSES, standardDps);
+            add(EufyText.cT2273, EufyText.cRoboVacG40HybridPlus, standardDps);
+            add(EufyText.cT2181, EufyText.cRoboVacLR30HybridPlus, standardDps);
+            add(EufyText.cT2182, EufyText.cRoboVacLR35HybridPlus, standardDps);
+            add(EufyText.cT2190, EufyText.cRoboVacL70Hybrid, standardDps);
+            add(EufyText.cT2192, EufyText.cRoboVacLR20, standardDps);
+            add(EufyText.cT2193, EufyText.cRoboVacLR30Hybrid, standardDps);
+            add(EufyText.cT2194, EufyText.cRoboVacLR35Hybrid, standardDps);
+            add(EufyText.cT2210, EufyText.cRoboVacG50, standardDps);
             // Only this model and the hybrid below read suction from data point 16; the shared
             // list is unchanged.
-            add(EufyText.Tuple_Literal_120, EufyText.Tuple_Literal_121, standardDps).suctionDp = "16";
+            add(EufyText.cT2261, EufyText.cRoboVacX8Hybrid, standardDps).suctionDp = "16";
 
-            EufyModel hybrid = add(EufyText.Tuple_Literal_122, EufyText.Tuple_Literal_123, standardDps);
+            EufyModel hybrid = add(EufyText.cT2262, EufyText.cRoboVacX8, standardDps);
             hybrid.suctionDp = "16";
             hybrid.autoWord = "AutoClean";
 
-            add(EufyText.Tuple_Literal_124, EufyText.Tuple_Literal_125, extendedDps);
-            add(EufyText.Tuple_Literal_126, EufyText.Tuple_Literal_125, extendedDps);
-            add(EufyText.Tuple_Literal_127, EufyText.Tuple_Literal_128, extendedDps);
+            add(EufyText.cT2266, EufyText.cRoboVacX8Pro, extendedDps);
+            add(EufyText.cT2276, EufyText.cRoboVacX8Pro, extendedDps);
+            add(EufyText.cT2267, EufyText.cRoboVacL60, extendedDps);
 
-            EufyModel x10 = add(EufyText.Tuple_Literal_129, EufyText.Tuple_Literal_130, new List<string>(new string[] { "102", "200", "210", "126", EufyText.Tuple_Literal_131 }));
+            EufyModel x10 = add(EufyText.cT2351, EufyText.cRoboVacX10ProOmni, new List<string>(new string[] { "102", "200", "210", "126", EufyText.cX10Suction }));
             x10.tuyaVersion = "3.3";
             x10.autoWord = "AutoClean";
 
             // Models added without a list are flagged novel and have no suction list.
-            add(EufyText.Tuple_Literal_132, EufyText.Tuple_Literal_133).tuyaVersion = "3.3";
+            add(EufyText.cT2268, EufyText.cRoboVacL60Hybrid).tuyaVersion = "3.3";
 
-            add(EufyText.Tuple_Literal_134, EufyText.Tuple_Literal_135);
-            add(EufyText.Tuple_Literal_136, EufyText.Tuple_Literal_135);
-            add(EufyText.Tuple_Literal_137, EufyText.Tuple_Literal_138);
-            add(EufyText.Tuple_Literal_139, EufyText.Tuple_Literal_140);
-            add(EufyText.Tuple_Literal_141, EufyText.Tuple_Literal_142);
+            add(EufyText.cT2277, EufyText.cRoboVacL60SES);
+            add(EufyText.cT2278, EufyText.cRoboVacL60SES);
+            add(EufyText.cT2320, EufyText.cRoboVacX9Pro);
+            add(EufyText.cT2080, EufyText.cRoboVacS1);
+            add(EufyText.cT2118A, EufyText.cRoboVac30COmni);
 
-            add(EufyText.Tuple_Literal_143, EufyText.Tuple_Literal_144).statusDp = "21";
+            add(EufyText.cT2080A, EufyText.cRoboVacS1Pro).statusDp = "21";
 
             // The array holds the models already added, so the loop patches the same instances
             // that sit in the dictionary.
             foreach (EufyModel robovac in new EufyModel[]
             {
-                add(EufyText.Tuple_Literal_145, EufyText.Tuple_Literal_146),
-                add(EufyText.Tuple_Literal_147, EufyText.Tuple_Literal_148),
-                add(EufyText.Tuple_Literal_149, EufyText.Tuple_Literal_150)
+                add(EufyText.cT2290, EufyText.cRoboVacG30Mop),
+                add(EufyText.cT2292, EufyText.cRoboVacG40Plus),
+                add(EufyText.cT2294, EufyText.cRoboVacC20)
             })
             {
                 robovac.statusDp = "21";
@@ -180,7 +180,7 @@ namespace SOLNOTEC.Devices
             return new EufyModel
             {
                 code = key,
-                name = key.Length > 0 ? EufyText.Tuple_Literal_1 + key : EufyText.Tuple_Literal_2,
+                name = key.Length > 0 ? EufyText.cNamePrefix + key : EufyText.cUnknownName,
                 isNovel = true
             };
         }

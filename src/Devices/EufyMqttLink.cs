@@ -48,23 +48,23 @@ namespace SOLNOTEC.Devices
 
         public void watch(string model, string sn)
         {
-            if (onConsole != null) onConsole(EufyText.Tuple_Literal_3 + model + EufyText.Tuple_Literal_4 + sn);
+            if (onConsole != null) onConsole(EufyText.cLogWatch + model + EufyText.cSeparator + sn);
 
             lock (sync) { watched[sn] = model; }
 
             // Subscribing now is needed only when the session is already up; otherwise onMqttReady
             // subscribes everything in the watched set.
-            if (isReady) client?.Subscribe(EufyText.Tuple_Literal_5 + model + EufyText.Tuple_Literal_6 + sn + EufyText.Tuple_Literal_7, 0);
+            if (isReady) client?.Subscribe(EufyText.cTopicPrefix + model + EufyText.cSlash + sn + EufyText.cTopicResponse, 0);
         }
         
         public bool Link(JObject info, string openudid, Action<string> console, int port = 8883)
         {
-            if (onConsole != null) onConsole(EufyText.Tuple_Literal_8 + EufyText.str(info?[EufyText.Tuple_Literal_9]));
+            if (onConsole != null) onConsole(EufyText.cLogLink + EufyText.str(info?[EufyText.cEndpointAddr]));
             // Without the certificate and key fields nothing can be built, so the call fails
             // before any existing link is torn down.
             if (disposed || info == null) return false;
 
-            X509Certificate2 cert = SOLNOTECPem.certificate(EufyText.str(info[EufyText.Tuple_Literal_10]), EufyText.str(info[EufyText.Tuple_Literal_11]), console, onException);
+            X509Certificate2 cert = SOLNOTECPem.certificate(EufyText.str(info[EufyText.cCertificatePem]), EufyText.str(info[EufyText.cPrivateKey]), console, onException);
             if (cert == null) return false;
 
             SOLNOTECTcp tcp;
@@ -77,13 +77,13 @@ namespace SOLNOTEC.Devices
                 closeLink();
                 setRefused(false);
 
-                host = EufyText.str(info[EufyText.Tuple_Literal_9]);
+                host = EufyText.str(info[EufyText.cEndpointAddr]);
                 brokerPort = port;
-                accountId = EufyText.str(info[EufyText.Tuple_Literal_13]);
+                accountId = EufyText.str(info[EufyText.cUserId]);
 
                 // The millisecond timestamp makes each client id unique per link, so a new session
                 // does not clash with one the broker still holds.
-                clientId = String.Format(EufyText.Tuple_Literal_14, EufyText.str(info[EufyText.Tuple_Literal_15]), openudid, accountId, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+                clientId = String.Format(EufyText.cClientIdFormat, EufyText.str(info[EufyText.cAppName]), openudid, accountId, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
                 
                 tcp = new SOLNOTECTcp
                 {
@@ -93,7 +93,7 @@ namespace SOLNOTEC.Devices
 
                 SOLNOTECMqtt mqtt = new SOLNOTECMqtt
                 {
-                    clientId = clientId, username = EufyText.str(info[EufyText.Tuple_Literal_16]), keepAlive = 60,
+                    clientId = clientId, username = EufyText.str(info[EufyText.cThingName]), keepAlive = 60,
                     onConsole = onConsole, onException = onException
                 };
 
@@ -108,7 +108,7 @@ namespace SOLNOTEC.Devices
                     (data) => tcp.TxSend(data),
                     () =>
                     {
-                        if (onConsole != null) onConsole(EufyText.Tuple_Literal_25);
+                        if (onConsole != null) onConsole(EufyText.cLogTransportOpened);
 
                         // Connect and login run on the pool, not on the transport callback thread
                         // that reported the open.
@@ -133,7 +133,7 @@ namespace SOLNOTEC.Devices
 
         public bool publish(string model, string sn, JObject dps)
         {
-            if (onConsole != null) onConsole(EufyText.Tuple_Literal_28 + sn + EufyText.Tuple_Literal_4 + dps.ToString(Formatting.None));
+            if (onConsole != null) onConsole(EufyText.cLogPublish + sn + EufyText.cSeparator + dps.ToString(Formatting.None));
 
             long ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
@@ -144,31 +144,31 @@ namespace SOLNOTEC.Devices
 
             JObject msg = new JObject
             {
-                { EufyText.Tuple_Literal_29, snLong != 0L ? (JToken) snLong : (JToken) accountId },
-                { EufyText.Tuple_Literal_20, dps },
-                { EufyText.Tuple_Literal_31, sn },
-                { EufyText.Tuple_Literal_32, 2 },
-                { EufyText.Tuple_Literal_33, ts }
+                { EufyText.cAccountId, snLong != 0L ? (JToken) snLong : (JToken) accountId },
+                { EufyText.cData, dps },
+                { EufyText.cDeviceSn, sn },
+                { EufyText.cProtocol, 2 },
+                { EufyText.cTime, ts }
             };
 
             JObject envelope = new JObject();
 
-            envelope.Add(EufyText.Tuple_Literal_34, new JObject
+            envelope.Add(EufyText.cHead, new JObject
             {
-                { EufyText.Tuple_Literal_35, clientId }, { EufyText.Tuple_Literal_36, 65537 }, { EufyText.Tuple_Literal_37, 2 },
-                { EufyText.Tuple_Literal_38, 1 }, { EufyText.Tuple_Literal_39, string.Empty }, { EufyText.Tuple_Literal_40, clientId },
-                { EufyText.Tuple_Literal_41, 0 }, { EufyText.Tuple_Literal_42, ts }, { EufyText.Tuple_Literal_43, EufyText.Tuple_Literal_44 }
+                { EufyText.cClientId, clientId }, { EufyText.cCmd, 65537 }, { EufyText.cCmdStatus, 2 },
+                { EufyText.cMsgSeq, 1 }, { EufyText.cSeed, string.Empty }, { EufyText.cSessId, clientId },
+                { EufyText.cSignCode, 0 }, { EufyText.cTimestamp, ts }, { EufyText.cVersion, EufyText.cHeadVersion }
             });
             // The inner message is embedded as a JSON string, not an object, matching how
             // onMqttMessage unpacks an incoming body.
-            envelope.Add(EufyText.Tuple_Literal_19, msg.ToString(Formatting.None));
+            envelope.Add(EufyText.cPayload, msg.ToString(Formatting.None));
 
-            return client != null && client.Publish(EufyText.Tuple_Literal_5 + model + EufyText.Tuple_Literal_6 + sn + EufyText.Tuple_Literal_46, envelope.ToString(Formatting.None), 1, false);
+            return client != null && client.Publish(EufyText.cTopicPrefix + model + EufyText.cSlash + sn + EufyText.cTopicRequest, envelope.ToString(Formatting.None), 1, false);
         }
 
         private void onMqttReady(SOLNOTECMqtt mqtt)
         {
-            if (onConsole != null) onConsole(EufyText.Tuple_Literal_17);
+            if (onConsole != null) onConsole(EufyText.cLogReady);
 
             List<KeyValuePair<string, string>> snap;
 
@@ -178,7 +178,7 @@ namespace SOLNOTEC.Devices
 
             foreach (KeyValuePair<string, string> e in snap)
             {
-                mqtt.Subscribe(EufyText.Tuple_Literal_5 + e.Value + EufyText.Tuple_Literal_6 + e.Key + EufyText.Tuple_Literal_7, 0);
+                mqtt.Subscribe(EufyText.cTopicPrefix + e.Value + EufyText.cSlash + e.Key + EufyText.cTopicResponse, 0);
             }
             
             if (onReady != null) onReady(true);
@@ -186,7 +186,7 @@ namespace SOLNOTEC.Devices
 
         private void onMqttMessage(string topic, string payload)
         {
-            if (onConsole != null) onConsole(EufyText.Tuple_Literal_18 + topic + EufyText.Tuple_Literal_4 + payload);
+            if (onConsole != null) onConsole(EufyText.cLogMessage + topic + EufyText.cSeparator + payload);
             try
             {
                 string[] parts = topic.Split('/');
@@ -194,34 +194,34 @@ namespace SOLNOTEC.Devices
                 // are ignored.
                 if (parts.Length < 5) return;
 
-                JToken body = JObject.Parse(payload)[EufyText.Tuple_Literal_19];
+                JToken body = JObject.Parse(payload)[EufyText.cPayload];
 
                 // The body may come as an object or as an escaped JSON string, and both forms are
                 // accepted.
                 if (body != null && body.Type == JTokenType.String) body = JObject.Parse((string) body);
                 
-                JObject dps = body != null ? body[EufyText.Tuple_Literal_20] as JObject : null;
+                JObject dps = body != null ? body[EufyText.cData] as JObject : null;
                 if (dps != null && dps.Count > 0) { if (onDps != null) onDps(parts[3], dps); }
             }
             catch (Exception e)
             {
-                if (onException != null) onException(EufyText.Tuple_Literal_21, e);
+                if (onException != null) onException(EufyText.cLogOnMessage, e);
             }
         }
 
         private void onMqttRefused(string reason)
         {
-            if (onConsole != null) onConsole(EufyText.Tuple_Literal_22 + reason);
+            if (onConsole != null) onConsole(EufyText.cLogRefused + reason);
             // Login rejete pour de bon : ne pas le repeter, seulement signaler
             // (sinon l'ecouteur reessaiera chaque intervalle pour rien).
-            if (reason != EufyText.Tuple_Literal_23 && reason != EufyText.Tuple_Literal_24) return;
+            if (reason != EufyText.cBadUserNameOrPassword && reason != EufyText.cNotAuthorized) return;
             setRefused(true);
             if (onRefused != null) onRefused(reason);
         }
 
         private void onTcpDisconnected(SOLNOTECTcp tcp)
         {
-            if (onConsole != null) onConsole(EufyText.Tuple_Literal_47);
+            if (onConsole != null) onConsole(EufyText.cLogDisconnected);
 
             lock (sync)
             {
@@ -244,7 +244,7 @@ namespace SOLNOTEC.Devices
                     lock (sync) { due = !disposed && !wasRefused && retryTimer != null && tcp == transport && !tcp.isConnected; }
 
                     if (!due) return;
-                    if (onConsole != null) onConsole(EufyText.Tuple_Literal_27);
+                    if (onConsole != null) onConsole(EufyText.cLogRetry);
                     tcp.Reconnect();
                 }, 60, false, false);
             }
@@ -284,7 +284,7 @@ namespace SOLNOTEC.Devices
 
         public void Dispose()
         {
-            if (onConsole != null) onConsole(EufyText.Tuple_Literal_48);
+            if (onConsole != null) onConsole(EufyText.cLogDispose);
 
             // Set before taking the lock, so a Link still waiting on the lock sees it and returns
             // false.

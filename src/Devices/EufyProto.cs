@@ -18,7 +18,7 @@ namespace SOLNOTEC.Devices
             {
                 // Running out of bytes before the final byte, the one with the top bit clear, is
                 // an error, not a partial value.
-                if (at >= b.Length) throw new InvalidDataException(EufyText.Tuple_Literal_49);
+                if (at >= b.Length) throw new InvalidDataException(EufyText.cVarintPastEnd);
 
                 byte c = b[at++];
 
@@ -29,7 +29,7 @@ namespace SOLNOTEC.Devices
             }
             while (shift <= 63);
 
-            throw new InvalidDataException(EufyText.Tuple_Literal_50);
+            throw new InvalidDataException(EufyText.cVarintTooLong);
         }
 
         public static void writeVarint(Stream s, ulong v)

@@ -36,7 +36,7 @@ namespace SOLNOTEC.Devices
         {
             // Cloud robots show the fixed cloud text in place of the IP address, which they may
             // lack.
-            return name + EufyText.Tuple_Literal_4 + model + EufyText.Tuple_Literal_4 + id + EufyText.Tuple_Literal_4 + (cloud ? EufyText.Tuple_Literal_58 : ip);
+            return name + EufyText.cSeparator + model + EufyText.cSeparator + id + EufyText.cSeparator + (cloud ? EufyText.cCloud : ip);
         }
     }
 }

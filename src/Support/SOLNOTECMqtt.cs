@@ -29,7 +29,7 @@ namespace SOLNOTEC.Support
         private static readonly string[] cRefusals = new string[]
         {
             "unacceptable protocol version", "identifier rejected", "server unavailable",
-            SOLNOTEC.Devices.EufyText.Tuple_Literal_23, SOLNOTEC.Devices.EufyText.Tuple_Literal_24
+            SOLNOTEC.Devices.EufyText.cBadUserNameOrPassword, SOLNOTEC.Devices.EufyText.cNotAuthorized
         };
 
         private Func<byte[], bool> send;

@@ -57,12 +57,12 @@ namespace EufyWorld
             using X509Certificate2 certificate = request.Create(ca, now.AddDays(-1), now.AddYears(1), serial);
             return new JObject
             {
-                { EufyText.Tuple_Literal_9, "127.0.0.1" },
-                { EufyText.Tuple_Literal_10, certificate.ExportCertificatePem() },
-                { EufyText.Tuple_Literal_11, key.ExportPkcs8PrivateKeyPem() },
-                { EufyText.Tuple_Literal_13, account.userId },
-                { EufyText.Tuple_Literal_15, cAppName },
-                { EufyText.Tuple_Literal_16, thingName(account) }
+                { EufyText.cEndpointAddr, "127.0.0.1" },
+                { EufyText.cCertificatePem, certificate.ExportCertificatePem() },
+                { EufyText.cPrivateKey, key.ExportPkcs8PrivateKeyPem() },
+                { EufyText.cUserId, account.userId },
+                { EufyText.cAppName, cAppName },
+                { EufyText.cThingName, thingName(account) }
             };
         }
 
@@ -113,7 +113,7 @@ namespace EufyWorld
 
         private static string topic(WorldRobot robot, string end)
         {
-            return EufyText.Tuple_Literal_5 + (robot.deviceModel.Length > 0 ? robot.deviceModel : robot.model) + EufyText.Tuple_Literal_6 + robot.id + end;
+            return EufyText.cTopicPrefix + (robot.deviceModel.Length > 0 ? robot.deviceModel : robot.model) + EufyText.cSlash + robot.id + end;
         }
 
         private WorldRobot robotOf(string name, string end)
@@ -124,15 +124,15 @@ namespace EufyWorld
         /// <summary>A command on a robot's request topic: the dps of its inner message are applied.</summary>
         private Task intercepting(InterceptingPublishEventArgs e)
         {
-            WorldRobot robot = robotOf(e.ApplicationMessage.Topic, EufyText.Tuple_Literal_46);
+            WorldRobot robot = robotOf(e.ApplicationMessage.Topic, EufyText.cTopicRequest);
             if (robot == null)
                 return Task.CompletedTask;
             try
             {
                 string text = Encoding.UTF8.GetString(e.ApplicationMessage.Payload);
                 world.onConsole?.Invoke("Broker: " + robot.id + " request " + text);
-                JObject inner = JObject.Parse((string)JObject.Parse(text)[EufyText.Tuple_Literal_19]);
-                if (inner[EufyText.Tuple_Literal_20] is JObject dps)
+                JObject inner = JObject.Parse((string)JObject.Parse(text)[EufyText.cPayload]);
+                if (inner[EufyText.cData] is JObject dps)
                     robot.apply(dps);
             }
             catch (Exception ex)
@@ -145,7 +145,7 @@ namespace EufyWorld
         /// <summary>A subscriber of a robot's reply topic gets the robot's full status first.</summary>
         private Task subscribed(ClientSubscribedTopicEventArgs e)
         {
-            WorldRobot robot = robotOf(e.TopicFilter.Topic, EufyText.Tuple_Literal_7);
+            WorldRobot robot = robotOf(e.TopicFilter.Topic, EufyText.cTopicResponse);
             if (robot != null)
             {
                 JObject dps;
@@ -165,18 +165,18 @@ namespace EufyWorld
             long ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             JObject message = new JObject
             {
-                { EufyText.Tuple_Literal_20, dps },
-                { EufyText.Tuple_Literal_31, robot.id },
-                { EufyText.Tuple_Literal_32, 2 },
-                { EufyText.Tuple_Literal_33, ts }
+                { EufyText.cData, dps },
+                { EufyText.cDeviceSn, robot.id },
+                { EufyText.cProtocol, 2 },
+                { EufyText.cTime, ts }
             };
             JObject envelope = new JObject
             {
-                { EufyText.Tuple_Literal_34, new JObject { { EufyText.Tuple_Literal_36, 65537 }, { EufyText.Tuple_Literal_42, ts }, { EufyText.Tuple_Literal_43, EufyText.Tuple_Literal_44 } } },
-                { EufyText.Tuple_Literal_19, message.ToString(Formatting.None) }
+                { EufyText.cHead, new JObject { { EufyText.cCmd, 65537 }, { EufyText.cTimestamp, ts }, { EufyText.cVersion, EufyText.cHeadVersion } } },
+                { EufyText.cPayload, message.ToString(Formatting.None) }
             };
             MqttApplicationMessage reply = new MqttApplicationMessageBuilder()
-                .WithTopic(topic(robot, EufyText.Tuple_Literal_7))
+                .WithTopic(topic(robot, EufyText.cTopicResponse))
                 .WithPayload(envelope.ToString(Formatting.None))
                 .Build();
             s.InjectApplicationMessage(new InjectedMqttApplicationMessage(reply) { SenderClientId = "robot-" + robot.id }, CancellationToken.None);
