@@ -126,7 +126,7 @@ namespace SOLNOTEC.Devices
                 client = mqtt;
             }
 
-            // Rejoindre OUTSIDE the lock : Tuya cloud can need several seconds (TLS + MQTT).
+            // Linked outside the lock: the broker can need several seconds (TLS + MQTT).
             // Holding the lock through it would hang Dispose/onClose from the runtime thread.
             return tcp.Link(host, brokerPort, false);
         }
@@ -137,14 +137,14 @@ namespace SOLNOTEC.Devices
 
             long ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-            long snLong;
+            long accountNumber;
             // An account id that parses as a nonzero number is sent as a number; otherwise it is
             // sent as the raw string.
-            long.TryParse(accountId, out snLong);
+            long.TryParse(accountId, out accountNumber);
 
             JObject msg = new JObject
             {
-                { EufyText.cAccountId, snLong != 0L ? (JToken) snLong : (JToken) accountId },
+                { EufyText.cAccountId, accountNumber != 0L ? (JToken) accountNumber : (JToken) accountId },
                 { EufyText.cData, dps },
                 { EufyText.cDeviceSn, sn },
                 { EufyText.cProtocol, 2 },
@@ -212,8 +212,8 @@ namespace SOLNOTEC.Devices
         private void onMqttRefused(string reason)
         {
             if (onConsole != null) onConsole(EufyText.cLogRefused + reason);
-            // Login rejete pour de bon : ne pas le repeter, seulement signaler
-            // (sinon l'ecouteur reessaiera chaque intervalle pour rien).
+            // A login refused for good is reported and not repeated; otherwise the listener
+            // would retry every interval for nothing.
             if (reason != EufyText.cBadUserNameOrPassword && reason != EufyText.cNotAuthorized) return;
             setRefused(true);
             if (onRefused != null) onRefused(reason);
