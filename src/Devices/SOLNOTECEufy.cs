@@ -332,11 +332,11 @@ namespace SOLNOTEC.Devices {
 
     private void handleBroadcast(IPEndPoint sender, byte[] data) {
       try {
-        string? ciphertext = TuyaCodec.decodeBroadcast(data);
-        if(ciphertext == null) {
+        string? text = TuyaCodec.decodeBroadcast(data);
+        if(text == null) {
           return;
         }
-        JObject json = JObject.Parse(ciphertext);
+        JObject json = JObject.Parse(text);
         string id = EufyText.str(json[af.ld(-2099750681)] ?? json[af.ld(-2099750672)]);
         string ip = EufyText.str(json[af.ld(-2099750660)]);
         // When the broadcast carries no IP, the packet's source address is used.
